@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using HarmonyLib;
 using StardewValley;
+using StardewValley.Locations;
 using StardewValley.Menus;
 using StardewValley.SaveSerialization;
 

@@ -23,7 +23,7 @@ internal static class ConnectionRestrictionNotice
     /// Keyed weakly on the client object, so an entry lives only as long as its client, and each
     /// client holds at most one restriction.
     /// </summary>
-    private static readonly ConditionalWeakTable<Client, Restriction> Restrictions = new();
+    private static readonly ConditionalWeakTable<StardewValley.Network.Client, Restriction> Restrictions = new();
     private static ITranslationHelper? translations;
 
     /// <summary>

@@ -260,7 +260,7 @@ namespace MultiFarm.Client
                 { Error(T("trade-version")); return; }
                 SendTrade(new TradePacket { Action = "list" }); return;
             }
-            if (e.Button == config.MenuKey) { Helper.Input.Suppress(e.Button); Request(TravelKind.Menu); return; }
+            if (e.Button == config.MenuKey) { Helper.Input.Suppress(e.Button); Request(TravelKind.Catalog); return; }
             if (e.Button != config.HomeKey) return;
             Helper.Input.Suppress(e.Button);
             // The Home key does nothing while a request is outstanding or any menu is open.
@@ -430,7 +430,7 @@ namespace MultiFarm.Client
             }
             // The menu is shown only if the player can still travel and the early-days lock has
             // not come into effect meanwhile.
-            if (pendingKind == TravelKind.Menu)
+            if (pendingKind == TravelKind.Catalog)
             { if (CanTravel && !EarlyDaysMenuLocked) ShowMenu(reply.Farms); return; }
             if (reply.Destination == null || !CanTravel) return;
             Game1.warpFarmer(reply.Destination, reply.X, reply.Y, 2, reply.IsStructure);
@@ -469,7 +469,7 @@ namespace MultiFarm.Client
                     Monitor.Log($"Executing farm menu selection: {answer}", LogLevel.Trace);
                     switch (answer)
                     {
-                        case "own": Request(TravelKind.Own); break;
+                        case "own": Request(TravelKind.OwnFarm); break;
                         case "home": Request(TravelKind.Home); break;
                         case "town": Request(TravelKind.Town); break;
                         case "previous": ShowMenu(farms, page - 1); break;
