@@ -1,13 +1,201 @@
 /*
- * The example host: the program users start. It loads both mods and plays the game's part.
+ * The example host, the program users start: a stand-in of the game and its mod loader that loads
+ * both mods from their folders and plays the game's part on typed commands read from standard
+ * input, one a frame, in a real MonoGame window. It prints the mods' log, HUD messages, dialogues,
+ * menus and warps. A joined player's messages to MultiFarm.Server reach the server stand-in in
+ * this process, and its answers come back as messages from the host peer.
+ *
+ * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
+ *           date <year> <season> <day> | message <type> <json> | visits on|off | wait <ms> | quit
  */
+using System.Collections.Concurrent;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using MultiFarm.Core;
+using StardewModdingAPI;
+using StardewValley;
+using StardewValley.Buildings;
+using StardewValley.Locations;
+using StardewValley.Menus;
+using StardewValley.Network;
+
 namespace MultiFarm.Host;
 
 public static class Program
 {
-    public static int Main(string[] args)
+    public static void Main(string[] args)
     {
-        Console.WriteLine("MultiFarm example host");
-        return 0;
+        string root = args.Length > 0 ? args[0] : Directory.GetCurrentDirectory();
+        using var game = new HostGame(root);
+        game.Run();
+    }
+}
+
+public sealed class HostGame(string root) : Game1
+{
+    public const long HostId = 1, FarmhandId = 2, NeighbourId = 3;
+    private readonly ConcurrentQueue<string> commands = new();
+    private List<LoadedMod> mods = [];
+    private ServerStandIn server = null!;
+    private SpriteBatch batch = null!;
+    private long waitUntil, ticks;
+    private object? shownMenu;
+    private int shownHud;
+
+    protected override void Initialize()
+    {
+        base.Initialize();
+        server = new ServerStandIn(Deliver);
+        string Folder(string project) => Directory.GetFiles(Path.Combine(root, project, "bin"), "manifest.json", SearchOption.AllDirectories)
+            .Select(Path.GetDirectoryName).First()!;
+        mods = ModLoader.Load([Folder("001_MultiFarmCore"), Folder("002_MultiFarmClient")], [], Deliver);
+        new Thread(() => { while (Console.ReadLine() is { } line) commands.Enqueue(line); commands.Enqueue("quit"); }) { IsBackground = true }.Start();
+    }
+
+    protected override void LoadContent()
+    {
+        batch = new SpriteBatch(GraphicsDevice);
+        staminaRect = fadeToBlackRect = new Texture2D(GraphicsDevice, 1, 1);
+        staminaRect.SetData([Color.White]);
+        smallFont = dialogueFont = BlockFont(GraphicsDevice);
+    }
+
+    /// <summary>A font whose every glyph is a filled 8x14 block, enough to lay out and draw text.</summary>
+    private static SpriteFont BlockFont(GraphicsDevice device)
+    {
+        var texture = new Texture2D(device, 8, 14);
+        texture.SetData(Enumerable.Repeat(Color.White, 8 * 14).ToArray());
+        var chars = Enumerable.Range(32, 95).Select(code => (char)code).ToList();
+        return new SpriteFont(texture, chars.Select(_ => new Rectangle(0, 0, 8, 14)).ToList(),
+            chars.Select(_ => new Rectangle(0, 0, 8, 14)).ToList(), chars, 16, 1, chars.Select(_ => new Vector3(0, 8, 1)).ToList(), '?');
+    }
+
+    protected override void Update(GameTime gameTime)
+    {
+        if (locationRequest != null && completeWarp() is { } old)
+        {
+            Console.WriteLine($"warp: {old.NameOrUniqueName} -> {currentLocation.NameOrUniqueName} ({player.TilePoint.X}, {player.TilePoint.Y})");
+            mods.ForEach(mod => mod.Events.Player.RaiseWarped(new(player, old, currentLocation)));
+        }
+        if (Context.IsWorldReady)
+        {
+            mods.ForEach(mod => mod.Events.GameLoop.RaiseUpdateTicked());
+            if (++ticks % 60 == 0) mods.ForEach(mod => mod.Events.GameLoop.RaiseOneSecondUpdateTicked());
+            activeClickableMenu?.update(gameTime);
+        }
+        if (Environment.TickCount64 >= waitUntil && commands.TryDequeue(out string? command)) Run(command.Trim());
+        Report();
+        base.Update(gameTime);
+    }
+
+    protected override void Draw(GameTime gameTime)
+    {
+        GraphicsDevice.Clear(Color.CornflowerBlue);
+        batch.Begin();
+        activeClickableMenu?.draw(batch);
+        batch.End();
+        base.Draw(gameTime);
+    }
+
+    private void Run(string command)
+    {
+        string[] parts = command.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) return;
+        Console.WriteLine("> " + command);
+        switch (parts[0])
+        {
+            case "host": LoadSave(asHost: true); break;
+            case "join": LoadSave(asHost: false); break;
+            case "key":
+                var button = Enum.Parse<SButton>(parts[1], true);
+                mods.ForEach(mod => mod.Events.Input.RaiseButtonPressed(button));
+                if (button == SButton.Escape) activeClickableMenu?.receiveKeyPress(Microsoft.Xna.Framework.Input.Keys.Escape);
+                break;
+            case "answer": (activeClickableMenu as DialogueBox)?.answer(parts[1]); break;
+            case "click":
+                mouse = new Point(int.Parse(parts[1]), int.Parse(parts[2]));
+                activeClickableMenu?.receiveLeftClick(mouse.X, mouse.Y);
+                break;
+            case "newday":
+                NewDay(0);
+                mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
+                break;
+            case "date":
+                int[] date = command.Split(' ').Skip(1).Select(int.Parse).ToArray();
+                (year, season, dayOfMonth) = (date[0], (Season)date[1], date[2]);
+                break;
+            case "message":
+                Deliver(new(Protocol.ServerId, MasterPlayer.UniqueMultiplayerID, parts[1], parts[2], [Protocol.ClientId], [player.UniqueMultiplayerID]));
+                break;
+            case "visits": server.VisitsEnabled = parts[1] == "on"; break;
+            case "wait": waitUntil = Environment.TickCount64 + int.Parse(parts[1]); break;
+            case "quit": Exit(); break;
+            default: Console.WriteLine("unknown command: " + parts[0]); break;
+        }
+    }
+
+    /// <summary>A message to MultiFarm.Server goes to the server stand-in; one to this player reaches every mod.</summary>
+    private void Deliver(ModMessage message)
+    {
+        if (message.ModIDs?.Contains(Protocol.ServerId) == true) { server.Receive(message); return; }
+        if (message.PlayerIDs is { } ids && !ids.Contains(player.UniqueMultiplayerID)) return;
+        foreach (LoadedMod mod in mods.Where(mod => message.ModIDs?.Contains(mod.Manifest.UniqueID) != false))
+            mod.Events.Multiplayer.RaiseModMessageReceived(message);
+    }
+
+    private void LoadSave(bool asHost)
+    {
+        Farmer host = NewFarmer(HostId, "Host"), farmhand = NewFarmer(FarmhandId, "Alex"), neighbour = NewFarmer(NeighbourId, "Sam");
+        host.homeLocation.Value = "FarmHouse";
+        locations.Clear();
+        var farm = new Farm("Maps/Farm", "Farm");
+        locations.Add(farm);
+        farm.AddDefaultBuildings();
+        foreach (GameLocation location in new GameLocation[] { new FarmHouse("Maps/FarmHouse", "FarmHouse"), new Town("Maps/Town", "Town"),
+            new BusStop("Maps/BusStop", "BusStop"), new Mountain("Maps/Mountain", "Mountain"), new ManorHouse("Maps/ManorHouse", "ManorHouse"),
+            new CommunityCenter("Maps/CommunityCenter_Ruins", "CommunityCenter"), new LibraryMuseum("Maps/ArchaeologyHouse", "ArchaeologyHouse"),
+            new JojaMart("Maps/JojaMart", "JojaMart") })
+            locations.Add(location);
+        foreach (Farmer farmer in new[] { farmhand, neighbour })
+        {
+            netWorldState.Value.farmhandData[farmer.UniqueMultiplayerID] = farmer;
+            Farm personal = Worlds.Create(farmer.UniqueMultiplayerID);
+            locations.Add(personal);
+            Building cabin = Building.CreateInstanceFromId("Cabin", new Vector2(10, 5));
+            ((Cabin)cabin.GetIndoors()!).OwnerId = farmer.UniqueMultiplayerID;
+            personal.buildStructure(cabin, new Vector2(10, 5), farmer, true);
+            farmer.homeLocation.Value = cabin.GetIndoors()!.NameOrUniqueName;
+        }
+        flushLocationLookup();
+        (year, season, dayOfMonth, timeOfDay) = (1, Season.Spring, 5, 900);
+        (player, serverHost, isClient) = asHost ? (host, null, false) : (farmhand, host, true);
+        client = asHost ? null : new LidgrenClient("localhost");
+        currentLocation = player.currentLocation = farm;
+        player.Position = new Vector2(64 * 64, 15 * 64);
+        MultiplayerHelper.Peers.Clear();
+        var serverMod = new MultiplayerPeerMod(Protocol.ServerId, new SemanticVersion("0.1.16"));
+        MultiplayerHelper.Peers[HostId] = new MultiplayerPeer(HostId, true, asHost ? [] : [serverMod]);
+        Context.IsWorldReady = true;
+        if (!asHost) mods.ForEach(mod => mod.Events.Multiplayer.RaisePeerContextReceived(MultiplayerHelper.Peers[HostId]));
+        mods.ForEach(mod => mod.Events.GameLoop.RaiseSaveLoaded());
+        mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
+        Console.WriteLine($"loaded as {(asHost ? "host" : "joined player")} {player.Name} at {currentLocation.NameOrUniqueName}");
+    }
+
+    private static Farmer NewFarmer(long id, string name) => new() { UniqueMultiplayerID = id, Name = name, Money = 500 };
+
+    /// <summary>Prints new HUD messages and the menu when it changes.</summary>
+    private void Report()
+    {
+        foreach (HUDMessage message in hudMessages.Skip(shownHud)) Console.WriteLine($"hud: {message.message}");
+        shownHud = hudMessages.Count;
+        if (ReferenceEquals(shownMenu, activeClickableMenu)) return;
+        shownMenu = activeClickableMenu;
+        Console.WriteLine(activeClickableMenu switch
+        {
+            null => "menu: closed",
+            DialogueBox box => $"dialogue: {box.text}" + string.Concat(box.responses.Select(r => $"\n  [{r.responseKey}] {r.responseText}")),
+            _ => "menu: " + activeClickableMenu.GetType().Name
+        });
     }
 }

@@ -1,0 +1,80 @@
+/*
+ * Stand-in of the companion server mod MultiFarm.Server, which runs on the host player and is not
+ * part of this repository. It answers the joined players' Request.v1 messages through the core's
+ * own calls, computing every reply from the request and the world.
+ */
+using System.Text.Json;
+using MultiFarm.Core;
+using StardewModdingAPI;
+using StardewValley;
+
+namespace MultiFarm.Host;
+
+public sealed class ServerStandIn(Action<ModMessage> send)
+{
+    public bool VisitsEnabled { get; set; } = true;
+
+    /// <summary>Handles a message addressed to MultiFarm.Server; other types are left alone.</summary>
+    public void Receive(ModMessage message)
+    {
+        if (message.Type != Protocol.RequestType) return;
+        var request = JsonSerializer.Deserialize<FarmRequest>(message.Json, MultiplayerHelper.Json)!;
+        Reply(message.FromPlayerID, Protocol.ReplyType, Answer(request, message.FromPlayerID));
+    }
+
+    public void Reply<T>(long playerId, string type, T body) =>
+        send(new(Protocol.ServerId, Game1.MasterPlayer.UniqueMultiplayerID, type,
+            JsonSerializer.Serialize(body, MultiplayerHelper.Json), [Protocol.ClientId], [playerId]));
+
+    public FarmReply Answer(FarmRequest request, long from)
+    {
+        var reply = new FarmReply { RequestId = request.RequestId };
+        if (RequestRules.Validate(request, VisitsEnabled) is { } error) { reply.Error = error; return reply; }
+        Farm? farm = request.Kind switch
+        {
+            TravelKind.OwnFarm or TravelKind.Home => Worlds.Find(from) ?? Register(Worlds.Create(from)),
+            TravelKind.Visit => Worlds.Find(request.TargetOwner),
+            _ => null
+        };
+        switch (request.Kind)
+        {
+            case TravelKind.Catalog:
+                reply.Farms = Worlds.All.Select(Describe).ToList();
+                break;
+            case TravelKind.Town:
+                (reply.Destination, reply.X, reply.Y) = ("Town", 54, 68);
+                break;
+            case TravelKind.Home when Worlds.House(farm!)?.GetIndoors() is { } home:
+                (reply.Destination, reply.X, reply.Y, reply.IsStructure) = (home.NameOrUniqueName, 3, 11, true);
+                break;
+            case TravelKind.Visit when farm == null:
+                reply.Error = "That farm does not exist.";
+                return reply;
+            default:
+                var arrival = Worlds.Arrival(farm!);
+                (reply.Destination, reply.X, reply.Y) = (farm!.Name, arrival.X, arrival.Y);
+                break;
+        }
+        reply.Success = true;
+        return reply;
+    }
+
+    private static Farm Register(Farm farm)
+    {
+        farm.reloadMap();
+        Game1.locations.Add(farm);
+        Game1.flushLocationLookup();
+        return farm;
+    }
+
+    private static FarmInfo Describe(Farm farm)
+    {
+        Protocol.TryOwner(farm.Name, out long owner);
+        Farmer? farmer = Game1.GetPlayer(owner);
+        return new FarmInfo
+        {
+            OwnerId = owner, OwnerName = farmer?.Name ?? "", FarmName = farm.Name, Online = farmer?.isOnline == true,
+            HomeName = Worlds.House(farm)?.GetIndoors()?.NameOrUniqueName ?? ""
+        };
+    }
+}
