@@ -6,7 +6,7 @@
  * this process, and its answers come back as messages from the host peer.
  *
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
- *           date <year> <season> <day> | message <type> <json> | visits on|off | wait <ms> | quit
+ *           date <year> <season> <day> | message <type> <json> | visits on|off | admission on|off | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -128,6 +128,7 @@ public sealed class HostGame(string root) : Game1
                 Deliver(new(Protocol.ServerId, MasterPlayer.UniqueMultiplayerID, parts[1], parts[2], [Protocol.ClientId], [player.UniqueMultiplayerID]));
                 break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
+            case "admission": server.Admitting = parts[1] == "on"; break;
             case "wait": waitUntil = Environment.TickCount64 + int.Parse(parts[1]); break;
             case "quit": Exit(); break;
             default: Console.WriteLine("unknown command: " + parts[0]); break;

@@ -13,6 +13,8 @@ namespace MultiFarm.Host;
 public sealed class ServerStandIn(Action<ModMessage> send)
 {
     public bool VisitsEnabled { get; set; } = true;
+    /// <summary>While false, joined players wait for admission and every request is answered so.</summary>
+    public bool Admitting { get; set; } = true;
 
     /// <summary>Handles a message addressed to MultiFarm.Server; other types are left alone.</summary>
     public void Receive(ModMessage message)
@@ -30,6 +32,7 @@ public sealed class ServerStandIn(Action<ModMessage> send)
     {
         var reply = new FarmReply { RequestId = request.RequestId };
         if (RequestRules.Validate(request, VisitsEnabled) is { } error) { reply.Error = error; return reply; }
+        if (!Admitting) { reply.AdmissionPending = true; return reply; }
         Farm? farm = request.Kind switch
         {
             TravelKind.OwnFarm or TravelKind.Home => Worlds.Find(from) ?? Register(Worlds.Create(from)),
