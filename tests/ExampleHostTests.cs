@@ -6,9 +6,11 @@ namespace MultiFarm.Tests;
 public class ExampleHostTests
 {
     /// <summary>Runs the example host on a script of commands and returns what it printed.</summary>
-    internal static string RunHost(params string[] script)
+    internal static string RunHost(params string[] script) => RunHostIn(TestHost.Root, script);
+
+    internal static string RunHostIn(string root, params string[] script)
     {
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "MultiFarm.Host.dll"), TestHost.Root])
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "MultiFarm.Host.dll"), root])
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };

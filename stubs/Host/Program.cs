@@ -6,7 +6,8 @@
  * this process, and its answers come back as messages from the host peer.
  *
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
- *           date <year> <season> <day> | message <type> <json> | visits on|off | admission on|off | wait <ms> | quit
+ *           date <year> <season> <day> | message <type> <json> | net <type> <text> | lobby | disconnect <reason> |
+ *           sleep | state | visits on|off | admission on|off | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -77,6 +78,11 @@ public sealed class HostGame(string root) : Game1
             Console.WriteLine($"warp: {old.NameOrUniqueName} -> {currentLocation.NameOrUniqueName} ({player.TilePoint.X}, {player.TilePoint.Y})");
             mods.ForEach(mod => mod.Events.Player.RaiseWarped(new(player, old, currentLocation)));
         }
+        if (Context.IsWorldReady && activeClickableMenu is TitleMenu)
+        {
+            Context.IsWorldReady = false;
+            mods.ForEach(mod => mod.Events.GameLoop.RaiseReturnedToTitle());
+        }
         if (Context.IsWorldReady)
         {
             mods.ForEach(mod => mod.Events.GameLoop.RaiseUpdateTicked());
@@ -129,6 +135,26 @@ public sealed class HostGame(string root) : Game1
                 break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
             case "admission": server.Admitting = parts[1] == "on"; break;
+            case "net":
+                var data = new MemoryStream();
+                new BinaryWriter(data).Write(parts[2]);
+                int sent = client?.Sent.Count ?? 0;
+                client?.receiveMessage(new IncomingMessage(byte.Parse(parts[1]), HostId, data.ToArray()));
+                foreach (OutgoingMessage reply in client?.Sent.Skip(sent) ?? [])
+                    Console.WriteLine($"sent: {reply.MessageType} {string.Join(" ", reply.Data)}");
+                break;
+            case "lobby": activeClickableMenu = new FarmhandMenu(new LidgrenClient("localhost")); break;
+            case "disconnect":
+                var connection = (activeClickableMenu as FarmhandMenu)?.client ?? client;
+                (connection as LidgrenClient)?.clientRemotelyDisconnected(parts[1]);
+                if (activeClickableMenu is FarmhandMenu lobby) Console.WriteLine("lobby status: " + lobby.StatusText);
+                break;
+            case "sleep": currentLocation.answerDialogueAction("Sleep_Yes", null); break;
+            case "state":
+                Console.WriteLine($"state: {currentLocation.NameOrUniqueName} ({player.Position.X}, {player.Position.Y}) hidden={player.hidden.Value} " +
+                    $"canMove={player.CanMove} passThrough={player.farmerPassesThrough} invincible={player.temporarilyInvincible} " +
+                    $"inBed={player.isInBed.Value} farms={string.Join(",", Worlds.All.Select(farm => farm.Name))}");
+                break;
             case "wait": waitUntil = Environment.TickCount64 + int.Parse(parts[1]); break;
             case "quit": Exit(); break;
             default: Console.WriteLine("unknown command: " + parts[0]); break;
@@ -196,6 +222,7 @@ public sealed class HostGame(string root) : Game1
         {
             null => "menu: closed",
             DialogueBox box => $"dialogue: {box.text}" + string.Concat(box.responses.Select(r => $"\n  [{r.responseKey}] {r.responseText}")),
+            TitleMenu => "menu: TitleMenu" + (TitleMenu.subMenu is DialogueBox title ? "\ndialogue: " + title.text : ""),
             _ => "menu: " + activeClickableMenu.GetType().Name
         });
     }
