@@ -41,7 +41,7 @@ public class ClientJobsTests
     {
         string output = RunHost("join", "wait 1500", "message DormantFarm.v1 \"MultiFarm_Player_3\"",
             "message DormantFarm.v1 \"MultiFarm_Player_2\"", "state");
-        Assert.Matches(@"farms=MultiFarm_Player_2\n", output);
+        Assert.Matches(@"farms=MultiFarm_Player_2 money", output);
     }
 
     [Fact]

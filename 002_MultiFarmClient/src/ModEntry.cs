@@ -338,7 +338,7 @@ namespace MultiFarm.Client
             // Only messages from the host are handled, and only for a joined player in a ready
             // world.
             if (!MultiFarm.Core.ModEntry.SessionActive || !Context.IsWorldReady || Context.IsMainPlayer || e.FromPlayerID != Game1.MasterPlayer.UniqueMultiplayerID) return;
-            if (e.Type == "TownTrade.v1" && e.FromModID == "bramelio.core")
+            if (e.Type == "TownTrade.v1" && (e.FromModID == "MultiFarm.Server" || e.FromModID == "bramelio.core"))
             {
                 var packet = e.ReadAs<TradePacket>();
                 var menu = Game1.activeClickableMenu as TradeMenu;

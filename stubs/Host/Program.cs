@@ -7,7 +7,8 @@
  *
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
  *           date <year> <season> <day> | message <type> <json> | net <type> <text> | lobby | disconnect <reason> |
- *           sleep | state | visits on|off | admission on|off | wait <ms> | quit
+ *           sleep | state | warp <location> <x> <y> | partner join|offer <slot> <count> <gold>|accept|cancel |
+ *           visits on|off | admission on|off | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -133,6 +134,18 @@ public sealed class HostGame(string root) : Game1
             case "message":
                 Deliver(new(Protocol.ServerId, MasterPlayer.UniqueMultiplayerID, parts[1], parts[2], [Protocol.ClientId], [player.UniqueMultiplayerID]));
                 break;
+            case "warp": warpFarmer(parts[1], int.Parse(parts[2].Split(' ')[0]), int.Parse(parts[2].Split(' ')[1]), 2, false); break;
+            case "partner":
+                Farmer partner = GetPlayer(NeighbourId)!;
+                int[] offer = command.Split(' ').Skip(2).Select(int.Parse).ToArray();
+                server.Trade.Receive(partner, new MultiFarm.Client.TradePacket
+                {
+                    Action = parts[1], Session = server.Trade.SessionOf(partner),
+                    Mine = offer.Length == 3 && partner.Items[offer[0]] is { } item
+                        ? new() { Slot = offer[0], Count = offer[1], Gold = offer[2], ItemId = item.QualifiedItemId, Quality = item.Quality }
+                        : new() { Gold = offer.Length == 3 ? offer[2] : 0 }
+                });
+                break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
             case "admission": server.Admitting = parts[1] == "on"; break;
             case "net":
@@ -153,7 +166,8 @@ public sealed class HostGame(string root) : Game1
             case "state":
                 Console.WriteLine($"state: {currentLocation.NameOrUniqueName} ({player.Position.X}, {player.Position.Y}) hidden={player.hidden.Value} " +
                     $"canMove={player.CanMove} passThrough={player.farmerPassesThrough} invincible={player.temporarilyInvincible} " +
-                    $"inBed={player.isInBed.Value} farms={string.Join(",", Worlds.All.Select(farm => farm.Name))}");
+                    $"inBed={player.isInBed.Value} farms={string.Join(",", Worlds.All.Select(farm => farm.Name))} money={player.Money} " +
+                    $"items={string.Join(",", player.Items.Select((item, slot) => item == null ? null : $"{slot}:{item.QualifiedItemId}x{item.Stack}").OfType<string>())}");
                 break;
             case "wait": waitUntil = Environment.TickCount64 + int.Parse(parts[1]); break;
             case "quit": Exit(); break;
@@ -164,8 +178,17 @@ public sealed class HostGame(string root) : Game1
     /// <summary>A message to MultiFarm.Server goes to the server stand-in; one to this player reaches every mod.</summary>
     private void Deliver(ModMessage message)
     {
-        if (message.ModIDs?.Contains(Protocol.ServerId) == true) { server.Receive(message); return; }
-        if (message.PlayerIDs is { } ids && !ids.Contains(player.UniqueMultiplayerID)) return;
+        if (message.ModIDs?.Contains(Protocol.ServerId) == true)
+        {
+            Console.WriteLine($"to server: {message.Type} {message.Json}");
+            server.Receive(message);
+            return;
+        }
+        if (message.PlayerIDs is { } ids && !ids.Contains(player.UniqueMultiplayerID))
+        {
+            Console.WriteLine($"to player {string.Join(",", ids)}: {message.Type} {message.Json}");
+            return;
+        }
         foreach (LoadedMod mod in mods.Where(mod => message.ModIDs?.Contains(mod.Manifest.UniqueID) != false))
             mod.Events.Multiplayer.RaiseModMessageReceived(message);
     }
@@ -193,6 +216,10 @@ public sealed class HostGame(string root) : Game1
             personal.buildStructure(cabin, new Vector2(10, 5), farmer, true);
             farmer.homeLocation.Value = cabin.GetIndoors()!.NameOrUniqueName;
         }
+        neighbour.currentLocation = getLocationFromName("Town");
+        farmhand.Items[0] = new StardewValley.Object("24", 5);
+        farmhand.Items[1] = new StardewValley.Object("24", 1) { questItem = { Value = true } };
+        neighbour.Items[0] = new StardewValley.Object("60", 2);
         flushLocationLookup();
         (year, season, dayOfMonth, timeOfDay) = (1, Season.Spring, 5, 900);
         (player, serverHost, isClient) = asHost ? (host, null, false) : (farmhand, host, true);

@@ -1,17 +1,27 @@
 /*
  * Stand-in of the companion server mod MultiFarm.Server, which runs on the host player and is not
  * part of this repository. It answers the joined players' Request.v1 messages through the core's
- * own calls, computing every reply from the request and the world.
+ * own calls, computing every reply from the request and the world, and runs the town trade.
  */
 using System.Text.Json;
+using MultiFarm.Client;
 using MultiFarm.Core;
 using StardewModdingAPI;
 using StardewValley;
 
 namespace MultiFarm.Host;
 
-public sealed class ServerStandIn(Action<ModMessage> send)
+public sealed class ServerStandIn
 {
+    private readonly Action<ModMessage> send;
+
+    public ServerStandIn(Action<ModMessage> send)
+    {
+        this.send = send;
+        Trade = new TradeStandIn((player, packet) => Reply(player, TradePacket.Type, packet));
+    }
+
+    public TradeStandIn Trade { get; }
     public bool VisitsEnabled { get; set; } = true;
     /// <summary>While false, joined players wait for admission and every request is answered so.</summary>
     public bool Admitting { get; set; } = true;
@@ -19,6 +29,8 @@ public sealed class ServerStandIn(Action<ModMessage> send)
     /// <summary>Handles a message addressed to MultiFarm.Server; other types are left alone.</summary>
     public void Receive(ModMessage message)
     {
+        if (message.Type == TradePacket.Type && Game1.GetPlayer(message.FromPlayerID) is { } trader)
+            Trade.Receive(trader, JsonSerializer.Deserialize<TradePacket>(message.Json, MultiplayerHelper.Json)!);
         if (message.Type != Protocol.RequestType) return;
         var request = JsonSerializer.Deserialize<FarmRequest>(message.Json, MultiplayerHelper.Json)!;
         Reply(message.FromPlayerID, Protocol.ReplyType, Answer(request, message.FromPlayerID));
