@@ -25,3 +25,31 @@ internal static class TestHost
     public static List<System.Reflection.MethodBase> PatchedBy(string owner) =>
         Harmony.GetAllPatchedMethods().Where(method => Harmony.GetPatchInfo(method)?.Owners.Contains(owner) == true).ToList();
 }
+
+/// <summary>The example save loaded in this process as the host, with the core's session on until disposed.</summary>
+internal sealed class HostSession : IDisposable
+{
+    public readonly List<LoadedMod> Mods;
+
+    public HostSession()
+    {
+        HostGame.BuildWorld(asHost: true);
+        Mods = TestHost.LoadMods(serverLocal: true, TextWriter.Null);
+        Context.IsWorldReady = true;
+        Assert.True(Core.ModEntry.SessionActive);
+    }
+
+    /// <summary>Makes the farmhand Alex the local, joined player.</summary>
+    public StardewValley.Farmer Join()
+    {
+        StardewValley.Game1.serverHost = StardewValley.Game1.player;
+        StardewValley.Game1.isClient = true;
+        return StardewValley.Game1.player = StardewValley.Game1.GetPlayer(HostGame.FarmhandId)!;
+    }
+
+    public void Dispose()
+    {
+        Mods[0].Events.Multiplayer.RaisePeerContextReceived(new MultiplayerPeer(HostGame.HostId, true, []));
+        (StardewValley.Game1.serverHost, StardewValley.Game1.isClient, Context.IsWorldReady) = (null, false, false);
+    }
+}

@@ -195,9 +195,28 @@ public sealed class HostGame(string root) : Game1
 
     private void LoadSave(bool asHost)
     {
+        BuildWorld(asHost);
+        shownHud = 0;
+        MultiplayerHelper.Peers.Clear();
+        var serverMod = new MultiplayerPeerMod(Protocol.ServerId, new SemanticVersion("0.1.16"));
+        MultiplayerHelper.Peers[HostId] = new MultiplayerPeer(HostId, true, asHost ? [] : [serverMod]);
+        Context.IsWorldReady = true;
+        if (!asHost) mods.ForEach(mod => mod.Events.Multiplayer.RaisePeerContextReceived(MultiplayerHelper.Peers[HostId]));
+        mods.ForEach(mod => mod.Events.GameLoop.RaiseSaveLoaded());
+        mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
+        Console.WriteLine($"loaded as {(asHost ? "host" : "joined player")} {player.Name} at {currentLocation.NameOrUniqueName}");
+    }
+
+    /// <summary>The example save: the host's farm and town, and two farmhands with a personal farm and cabin each.</summary>
+    public static void BuildWorld(bool asHost)
+    {
         Farmer host = NewFarmer(HostId, "Host"), farmhand = NewFarmer(FarmhandId, "Alex"), neighbour = NewFarmer(NeighbourId, "Sam");
         host.homeLocation.Value = "FarmHouse";
         locations.Clear();
+        netWorldState.Value.farmhandData.Clear();
+        hudMessages.Clear();
+        activeClickableMenu = null;
+        locationRequest = null;
         var farm = new Farm("Maps/Farm", "Farm");
         locations.Add(farm);
         farm.AddDefaultBuildings();
@@ -226,14 +245,6 @@ public sealed class HostGame(string root) : Game1
         client = asHost ? null : new LidgrenClient("localhost");
         currentLocation = player.currentLocation = farm;
         player.Position = new Vector2(64 * 64, 15 * 64);
-        MultiplayerHelper.Peers.Clear();
-        var serverMod = new MultiplayerPeerMod(Protocol.ServerId, new SemanticVersion("0.1.16"));
-        MultiplayerHelper.Peers[HostId] = new MultiplayerPeer(HostId, true, asHost ? [] : [serverMod]);
-        Context.IsWorldReady = true;
-        if (!asHost) mods.ForEach(mod => mod.Events.Multiplayer.RaisePeerContextReceived(MultiplayerHelper.Peers[HostId]));
-        mods.ForEach(mod => mod.Events.GameLoop.RaiseSaveLoaded());
-        mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
-        Console.WriteLine($"loaded as {(asHost ? "host" : "joined player")} {player.Name} at {currentLocation.NameOrUniqueName}");
     }
 
     private static Farmer NewFarmer(long id, string name) => new() { UniqueMultiplayerID = id, Name = name, Money = 500 };
