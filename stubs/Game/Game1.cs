@@ -193,14 +193,16 @@ public class Game1 : Game
     {
         newDay = true;
         yield return 0;
-        dayOfMonth++;
-        if (dayOfMonth > 28)
+        if (nightDateChange?.Invoke() != true)
         {
-            dayOfMonth = 1;
-            season = (Season)(((int)season + 1) % 4);
-            if (season == Season.Spring) year++;
+            dayOfMonth++;
+            if (dayOfMonth > 28)
+            {
+                dayOfMonth = 1;
+                season = (Season)(((int)season + 1) % 4);
+                if (season == Season.Spring) year++;
+            }
         }
-        NightDateChange?.Invoke();
         if (dayOfMonth == 1)
             OnNewSeason();
         timeOfDay = 600;
@@ -208,8 +210,8 @@ public class Game1 : Game
         yield return 1;
     }
 
-    /// <summary>Raised at night after the date moved on, so a host-side mod can set its own date.</summary>
-    public static event Action? NightDateChange;
+    /// <summary>Asked at night before the date moves on; a host-side mod that sets the date itself answers true.</summary>
+    public static Func<bool>? nightDateChange;
 
     public static void OnNewSeason()
     {

@@ -8,7 +8,7 @@
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
  *           date <year> <season> <day> | message <type> <json> | net <type> <text> | lobby | disconnect <reason> |
  *           sleep | state | warp <location> <x> <y> | partner join|offer <slot> <count> <gold>|accept|cancel |
- *           visits on|off | admission on|off | wait <ms> | quit
+ *           season winter|normal | visits on|off | admission on|off | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -48,9 +48,6 @@ public sealed class HostGame(string root) : Game1
     {
         base.Initialize();
         server = new ServerStandIn(Deliver);
-        string Folder(string project) => Directory.GetFiles(Path.Combine(root, project, "bin"), "manifest.json", SearchOption.AllDirectories)
-            .Select(Path.GetDirectoryName).First()!;
-        mods = ModLoader.Load([Folder("001_MultiFarmCore"), Folder("002_MultiFarmClient")], [], Deliver);
         new Thread(() => { while (Console.ReadLine() is { } line) commands.Enqueue(line); commands.Enqueue("quit"); }) { IsBackground = true }.Start();
     }
 
@@ -125,6 +122,7 @@ public sealed class HostGame(string root) : Game1
                 break;
             case "newday":
                 NewDay(0);
+                Console.WriteLine($"day: year {year}, {season} {dayOfMonth}, season setups {seasonSetups}");
                 mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
                 break;
             case "date":
@@ -146,6 +144,7 @@ public sealed class HostGame(string root) : Game1
                         : new() { Gold = offer.Length == 3 ? offer[2] : 0 }
                 });
                 break;
+            case "season": Console.WriteLine($"season {parts[1]} queued: {server.QueueSeason(parts[1])}"); break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
             case "admission": server.Admitting = parts[1] == "on"; break;
             case "net":
@@ -193,8 +192,13 @@ public sealed class HostGame(string root) : Game1
             mod.Events.Multiplayer.RaiseModMessageReceived(message);
     }
 
+    /// <summary>The mods load with the first save; on the host the server mod is loaded too.</summary>
     private void LoadSave(bool asHost)
     {
+        string Folder(string project) => Directory.GetFiles(Path.Combine(root, project, "bin"), "manifest.json", SearchOption.AllDirectories)
+            .Select(Path.GetDirectoryName).First()!;
+        if (mods.Count == 0)
+            mods = ModLoader.Load([Folder("001_MultiFarmCore"), Folder("002_MultiFarmClient")], asHost ? [Protocol.ServerId] : [], Deliver);
         BuildWorld(asHost);
         shownHud = 0;
         MultiplayerHelper.Peers.Clear();

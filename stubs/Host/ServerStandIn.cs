@@ -19,6 +19,32 @@ public sealed class ServerStandIn
     {
         this.send = send;
         Trade = new TradeStandIn((player, packet) => Reply(player, TradePacket.Type, packet));
+        Game1.nightDateChange = AdvanceCalendar;
+    }
+
+    private static CalendarDay Today => new(Game1.year, (int)Game1.season, Game1.dayOfMonth);
+
+    private static SeasonCycleState Seasons => Game1.MasterPlayer.modData.TryGetValue(SeasonCycleState.Key, out string? json)
+        ? SeasonCycleState.Read(json) : new SeasonCycleState();
+
+    /// <summary>Queues the winter event ("winter") or the return to the normal calendar; false when nothing changed.</summary>
+    public bool QueueSeason(string mode)
+    {
+        SeasonCycleState state = Seasons;
+        bool queued = mode == "winter" ? state.QueueWinter(Today) : state.QueueNormal();
+        Game1.MasterPlayer.modData[SeasonCycleState.Key] = state.Serialize();
+        return queued;
+    }
+
+    /// <summary>At night the season policy, once set, decides the next date.</summary>
+    private bool AdvanceCalendar()
+    {
+        if (!Game1.MasterPlayer.modData.ContainsKey(SeasonCycleState.Key)) return false;
+        SeasonCycleState state = Seasons;
+        CalendarDay next = state.Advance(Today);
+        (Game1.year, Game1.season, Game1.dayOfMonth) = (next.Year, (Season)next.Season, next.Day);
+        Game1.MasterPlayer.modData[SeasonCycleState.Key] = state.Serialize();
+        return true;
     }
 
     public TradeStandIn Trade { get; }
