@@ -25,6 +25,15 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void ServerAdmitsJoiningFarmersThroughTheCoresCalls()
+    {
+        string output = RunHost("host", "policy PersonalProgress 1", "policy BlockCabinConstruction 1",
+            "connect 4 Kim MultiFarm.Core,MultiFarm.Client", "connect 5 Lee MultiFarm.Core");
+        Assert.Matches(@"admitted Kim home=Cabin\w+ farm=MultiFarm_Player_4 progress=True", output);
+        Assert.Contains("refused: Missing required mods: MultiFarm.Client", output);
+    }
+
+    [Fact]
     public void CalendarRejectsInconsistentStateAndSkipsWinterOutsideTheEvent()
     {
         Assert.Throws<InvalidDataException>(() => SeasonCycleState.Read("{\"Pending\":\"winter\"}"));

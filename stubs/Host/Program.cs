@@ -8,7 +8,7 @@
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
  *           date <year> <season> <day> | message <type> <json> | net <type> <text> | lobby | disconnect <reason> |
  *           sleep | state | warp <location> <x> <y> | partner join|offer <slot> <count> <gold>|accept|cancel |
- *           season winter|normal | visits on|off | admission on|off | wait <ms> | quit
+ *           connect <id> <name> <mod,...> | policy <key> <value> | season winter|normal | visits on|off | admission on|off | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -145,6 +145,15 @@ public sealed class HostGame(string root) : Game1
                 });
                 break;
             case "season": Console.WriteLine($"season {parts[1]} queued: {server.QueueSeason(parts[1])}"); break;
+            case "policy": MasterPlayer.modData["MultiFarm.Core/" + parts[1]] = parts[2]; break;
+            case "connect":
+                string[] joining = command.Split(' ');
+                var farmer = NewFarmer(long.Parse(joining[1]), joining[2]);
+                Console.WriteLine(server.Admit(farmer, joining.Length > 3 ? joining[3].Split(',') : []) is { } refusal
+                    ? "refused: " + refusal
+                    : $"admitted {farmer.Name} home={farmer.homeLocation.Value} farm={Worlds.Find(farmer.UniqueMultiplayerID)?.Name} " +
+                      $"progress={farmer.modData.ContainsKey(ProgressSnapshot.DataKey)}");
+                break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
             case "admission": server.Admitting = parts[1] == "on"; break;
             case "net":

@@ -100,6 +100,31 @@ public sealed class ServerStandIn
         return reply;
     }
 
+    /// <summary>
+    /// A farmer joining: refused when a required mod is missing; otherwise typed names are escaped,
+    /// the first progress snapshot is made from the shared one (later joins get held items back),
+    /// and a farmer without a farm gets one with a cabin, past the cabin block.
+    /// </summary>
+    public string? Admit(Farmer farmer, IEnumerable<string> modIds)
+    {
+        if (ClientRequirements.Missing(modIds) is { Length: > 0 } missing) return "Missing required mods: " + string.Join(", ", missing);
+        if (!NameCodes.ValidFarmer(farmer)) NameCodes.SanitizeFarmer(farmer);
+        long id = farmer.UniqueMultiplayerID;
+        Game1.netWorldState.Value.farmhandData[id] = farmer;
+        if (PersonalProgress.Enabled && !farmer.modData.ContainsKey(ProgressSnapshot.DataKey))
+            farmer.modData[ProgressSnapshot.DataKey] = PersonalProgress.SharedBaseline(id).FreshFor(id).Serialize(id);
+        else if (PersonalProgress.Enabled)
+            DonationRecovery.Recover(farmer);
+        if (Worlds.Find(id) is null)
+        {
+            Farm farm = Register(Worlds.Create(id));
+            using (CabinConstruction.AllowRegistration())
+                if (farm.buildStructure("Cabin", StardewValley.Buildings.Building.Data["Cabin"], new(10, 5), farmer, out var cabin) && cabin!.GetIndoors() is StardewValley.Locations.Cabin home)
+                    (home.OwnerId, farmer.homeLocation.Value) = (id, home.NameOrUniqueName);
+        }
+        return null;
+    }
+
     private static Farm Register(Farm farm)
     {
         farm.reloadMap();
