@@ -15,8 +15,7 @@ internal static class TestHost
 
     private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "MultiFarm.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir)!);
 
-    public static string ModFolder(string project) =>
-        Path.GetDirectoryName(Directory.GetFiles(Path.Combine(Root, project, "bin"), "manifest.json", SearchOption.AllDirectories).First())!;
+    public static string ModFolder(string project) => HostGame.ModFolder(Root, project);
 
     public static List<LoadedMod> LoadMods(bool serverLocal, TextWriter log) =>
         ModLoader.Load([ModFolder("002_MultiFarmClient"), ModFolder("001_MultiFarmCore")],

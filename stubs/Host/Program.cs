@@ -204,10 +204,8 @@ public sealed class HostGame(string root) : Game1
     /// <summary>The mods load with the first save; on the host the server mod is loaded too.</summary>
     private void LoadSave(bool asHost)
     {
-        string Folder(string project) => Directory.GetFiles(Path.Combine(root, project, "bin"), "manifest.json", SearchOption.AllDirectories)
-            .Select(Path.GetDirectoryName).First()!;
         if (mods.Count == 0)
-            mods = ModLoader.Load([Folder("001_MultiFarmCore"), Folder("002_MultiFarmClient")], asHost ? [Protocol.ServerId] : [], Deliver);
+            mods = ModLoader.Load([ModFolder(root, "001_MultiFarmCore"), ModFolder(root, "002_MultiFarmClient")], asHost ? [Protocol.ServerId] : [], Deliver);
         BuildWorld(asHost);
         shownHud = 0;
         MultiplayerHelper.Peers.Clear();
@@ -219,6 +217,10 @@ public sealed class HostGame(string root) : Game1
         mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
         Console.WriteLine($"loaded as {(asHost ? "host" : "joined player")} {player.Name} at {currentLocation.NameOrUniqueName}");
     }
+
+    /// <summary>A mod's built folder: the one under the project's bin that holds its manifest.</summary>
+    public static string ModFolder(string root, string project) =>
+        Directory.GetFiles(Path.Combine(root, project, "bin"), "manifest.json", SearchOption.AllDirectories).Select(Path.GetDirectoryName).First()!;
 
     /// <summary>The example save: the host's farm and town, and two farmhands with a personal farm and cabin each.</summary>
     public static void BuildWorld(bool asHost)
