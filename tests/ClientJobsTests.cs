@@ -9,49 +9,45 @@ public class ClientJobsTests
     [Fact]
     public void SpectatorHidesFreezesAndSuppressesKeysUntilTheStateEnds()
     {
-        string output = RunHost("join", "wait 1500",
-            "message Spectator.v1 {\"Active\":true,\"Enabled\":true,\"Location\":\"Town\",\"X\":640,\"Y\":704}", "wait 300", "state", "key F7",
-            "message Spectator.v1 {\"Active\":false,\"Enabled\":false,\"Location\":\"Town\",\"X\":640,\"Y\":704}", "wait 300", "state");
+        string output = RunHost("join", "wait 1500", "spectate 2 3", "wait 300", "state", "key F7", "spectate 2 end", "wait 300", "state");
         Assert.Contains("state: Town (640, 704) hidden=True canMove=False passThrough=True invincible=True", output);
         Assert.DoesNotContain("dialogue: Where do you want to go?", output);
-        Assert.Contains("state: Town (640, 704) hidden=False canMove=True passThrough=False invincible=False", output);
+        Assert.Matches(@"state: Cabin\w+ \(192, 704\) hidden=False canMove=True passThrough=False invincible=False", output);
     }
 
     [Fact]
     public void PrivateLobbyChallengeIsAnsweredWithTheCredential()
     {
-        const string serverId = "0123456789abcdef0123456789abcdef";
-        string output = RunHost("join", $"net 252 {{\"Version\":1,\"ServerId\":\"{serverId}\"}}");
-        Assert.Contains($"sent: 252 {{\"Version\":1,\"Credential\":\"{Core.ClientIdentity.CredentialFor(serverId)}\"}}", output);
+        string output = RunHost("join", "challenge 2", "challenge 2");
+        Assert.Matches(@"sent: 252 \{""Version"":1,""Credential"":""[0-9A-F]{64}""\}", output);
+        Assert.Equal(2, output.Split("credential of player 2: accepted").Length - 1);
     }
 
     [Fact]
     public void RestrictionReasonsReachTheLobbyAndTheTitleScreen()
     {
-        long until = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeSeconds();
-        string output = RunHost("join", "wait 300", $"disconnect MultiFarm.SleepBlock.v1/{until}", "wait 100", "lobby",
-            "disconnect MultiFarm.ModBlock.v1/CheatMenu");
-        Assert.Matches(@"menu: TitleMenu\ndialogue: 2 AM passout restriction. Try again in (9|10) min.", output);
+        string output = RunHost("join", "wait 300", "passout 2", "passout 2", "passout 2", "wait 100", "lobby", "prohibit CheatMenu",
+            "lobby MultiFarm.Core,MultiFarm.Client,CheatMenu");
+        Assert.Matches(@"menu: TitleMenu\ndialogue: 2 AM passout restriction. Try again in (59|60) min.", output);
         Assert.Contains("MultiFarm session ended.", output);
+        Assert.Matches(@"lobby status: 2 AM passout restriction. Try again in (59|60) min.", output);
         Assert.Contains("lobby status: Remove the prohibited mod: CheatMenu.", output);
     }
 
     [Fact]
     public void DormantFarmLeavesTheWorldButOwnFarmStays()
     {
-        string output = RunHost("join", "wait 1500", "message DormantFarm.v1 \"MultiFarm_Player_3\"",
-            "message DormantFarm.v1 \"MultiFarm_Player_2\"", "state");
+        string output = RunHost("join", "wait 1500", "leave 3", "state");
         Assert.Matches(@"farms=MultiFarm_Player_2 money", output);
     }
 
     [Fact]
     public void SleepNoticeShowsStrikesOrTheLocalBlockTime()
     {
-        var until = new DateTimeOffset(2026, 12, 24, 21, 30, 0, TimeSpan.Zero);
-        string output = RunHost("join", "message SleepNotice.v1 {\"Strikes\":2}",
-            $"message SleepNotice.v1 {{\"Strikes\":3,\"BlockedUntilUtc\":\"{until:O}\"}}");
+        string output = RunHost("join", "passout 2", "passout 2", "passout 2");
         Assert.Contains("hud: You passed out at 2 AM. Strikes: 2.", output);
-        Assert.Contains($"hud: You passed out at 2 AM too often. Sleeping is blocked until {until.ToLocalTime():HH:mm}.", output);
+        Assert.Matches(@"hud: You passed out at 2 AM too often. Sleeping is blocked until \d\d:\d\d.", output);
+        Assert.Contains($"until {DateTimeOffset.Now.AddHours(1):HH:mm}", output);
     }
 
     [Fact]

@@ -34,6 +34,27 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void SaveFarmersKeepTheSharedProgressAndRejoinersGetHeldItemsBack()
+    {
+        using var session = new HostSession();
+        Game1.MasterPlayer.modData[ProgressSnapshot.PolicyKey] = "1";
+        Game1.netWorldState.Value.Bundles[0] = [true, false];
+        var server = new MultiFarm.Host.ServerStandIn(_ => { }, (_, _, _) => { }, (_, _) => { });
+        Farmer alex = Game1.GetPlayer(MultiFarm.Host.HostGame.FarmhandId)!, kim = new() { UniqueMultiplayerID = 4, Name = "Kim" };
+        string[] mods = ["MultiFarm.Core", "MultiFarm.Client"];
+        Assert.Null(server.Admit(alex, mods));
+        Assert.Null(server.Admit(kim, mods));
+        Assert.Equal([true, false], PersonalProgress.Get(alex).Snapshot.Bundles[0]);
+        Assert.Equal([false, false], PersonalProgress.Get(kim).Snapshot.Bundles[0]);
+        PersonalProgress.Get(alex).Snapshot.PendingItems.Add(DonationRecovery.Encode(new StardewValley.Object("60", 2)));
+        PersonalProgress.Get(alex).Flush(true);
+        Assert.Null(server.Admit(alex, mods));
+        Assert.Contains(alex.Items, item => item?.QualifiedItemId == "(O)60" && item.Stack == 2);
+        Assert.Empty(PersonalProgress.Get(alex).Snapshot.PendingItems);
+        Game1.netWorldState.Value.Bundles.Clear();
+    }
+
+    [Fact]
     public void CalendarRejectsInconsistentStateAndSkipsWinterOutsideTheEvent()
     {
         Assert.Throws<InvalidDataException>(() => SeasonCycleState.Read("{\"Pending\":\"winter\"}"));

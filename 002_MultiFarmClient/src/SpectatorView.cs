@@ -55,7 +55,7 @@ internal sealed class SpectatorView
         if (!Context.IsWorldReady) {
             return;
         }
-        foreach (Farmer farmer in Game1.getOnlineFarmers()) {
+        foreach (Farmer farmer in Game1.getOnlineFarmers().Where(farmer => farmer != Game1.player)) {
             bool spectator = farmer.modData.TryGetValue("MultiFarm.Core/Spectator", out string? value)
                 && value == "1";
             if (spectator) {

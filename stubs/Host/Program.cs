@@ -6,9 +6,10 @@
  * this process, and its answers come back as messages from the host peer.
  *
  * Commands: host | join | key <button> | answer <response> | click <x> <y> | newday |
- *           date <year> <season> <day> | message <type> <json> | net <type> <text> | lobby | disconnect <reason> |
- *           sleep | state | warp <location> <x> <y> | partner join|offer <slot> <count> <gold>|accept|cancel |
- *           connect <id> <name> <mod,...> | policy <key> <value> | season winter|normal | visits on|off | admission on|off | wait <ms> | quit
+ *           date <year> <season> <day> | message <type> <json> | lobby [<mod,...>] | sleep | state | warp <location> <x> <y> |
+ *           partner join|offer <slot> <count> <gold>|accept|cancel | connect <id> <name> <mod,...> | policy <key> <value> |
+ *           season winter|normal | visits on|off | admission on|off | spectate <id> <target id>|end|sleep | leave <id> |
+ *           passout <id> | challenge <id> | prohibit <mod> | wait <ms> | quit
  */
 using System.Collections.Concurrent;
 using Microsoft.Xna.Framework;
@@ -47,7 +48,7 @@ public sealed class HostGame(string root) : Game1
     protected override void Initialize()
     {
         base.Initialize();
-        server = new ServerStandIn(Deliver);
+        server = new ServerStandIn(Deliver, SendNet, Disconnect);
         new Thread(() => { while (Console.ReadLine() is { } line) commands.Enqueue(line); commands.Enqueue("quit"); }) { IsBackground = true }.Start();
     }
 
@@ -156,20 +157,16 @@ public sealed class HostGame(string root) : Game1
                 break;
             case "visits": server.VisitsEnabled = parts[1] == "on"; break;
             case "admission": server.Admitting = parts[1] == "on"; break;
-            case "net":
-                var data = new MemoryStream();
-                new BinaryWriter(data).Write(parts[2]);
-                int sent = client?.Sent.Count ?? 0;
-                client?.receiveMessage(new IncomingMessage(byte.Parse(parts[1]), HostId, data.ToArray()));
-                foreach (OutgoingMessage reply in client?.Sent.Skip(sent) ?? [])
-                    Console.WriteLine($"sent: {reply.MessageType} {string.Join(" ", reply.Data)}");
+            case "lobby":
+                activeClickableMenu = new FarmhandMenu(new LidgrenClient("localhost"));
+                IEnumerable<string> installed = parts.Length > 1 ? parts[1].Split(',') : mods.Select(mod => mod.Manifest.UniqueID);
+                if (server.Admit(player, installed) is { } reason) Disconnect(player.UniqueMultiplayerID, reason);
                 break;
-            case "lobby": activeClickableMenu = new FarmhandMenu(new LidgrenClient("localhost")); break;
-            case "disconnect":
-                var connection = (activeClickableMenu as FarmhandMenu)?.client ?? client;
-                (connection as LidgrenClient)?.clientRemotelyDisconnected(parts[1]);
-                if (activeClickableMenu is FarmhandMenu lobby) Console.WriteLine("lobby status: " + lobby.StatusText);
-                break;
+            case "spectate": server.Spectate(long.Parse(parts[1]), parts[2]); break;
+            case "leave": server.Leave(long.Parse(parts[1])); break;
+            case "passout": server.PassOut(long.Parse(parts[1])); break;
+            case "challenge": server.Challenge(long.Parse(parts[1])); break;
+            case "prohibit": server.Prohibited.Add(parts[1]); break;
             case "sleep": currentLocation.answerDialogueAction("Sleep_Yes", null); break;
             case "state":
                 Console.WriteLine($"state: {currentLocation.NameOrUniqueName} ({player.Position.X}, {player.Position.Y}) hidden={player.hidden.Value} " +
@@ -199,6 +196,32 @@ public sealed class HostGame(string root) : Game1
         }
         foreach (LoadedMod mod in mods.Where(mod => message.ModIDs?.Contains(mod.Manifest.UniqueID) != false))
             mod.Events.Multiplayer.RaiseModMessageReceived(message);
+    }
+
+    private StardewValley.Network.Client? Connection => (activeClickableMenu as FarmhandMenu)?.client ?? client;
+
+    /// <summary>A raw message from the host peer; this player's answers of the same type go back to the server stand-in.</summary>
+    private void SendNet(long id, byte type, string text)
+    {
+        if (id != player.UniqueMultiplayerID || Connection is not { } connection) return;
+        var data = new MemoryStream();
+        new BinaryWriter(data).Write(text);
+        int sent = connection.Sent.Count;
+        connection.receiveMessage(new IncomingMessage(type, HostId, data.ToArray()));
+        foreach (OutgoingMessage reply in connection.Sent.Skip(sent).Where(reply => reply.MessageType == type))
+        {
+            Console.WriteLine($"sent: {reply.MessageType} {string.Join(" ", reply.Data)}");
+            Console.WriteLine($"credential of player {id}: {(server.ReceiveCredential(id, (string)reply.Data[0]) ? "accepted" : "refused")}");
+        }
+    }
+
+    /// <summary>The host closes a player's connection with a reason.</summary>
+    private void Disconnect(long id, string reason)
+    {
+        Console.WriteLine($"disconnect player {id}: {reason}");
+        if (id != player.UniqueMultiplayerID) return;
+        (Connection as LidgrenClient)?.clientRemotelyDisconnected(reason);
+        if (activeClickableMenu is FarmhandMenu lobby) Console.WriteLine("lobby status: " + lobby.StatusText);
     }
 
     /// <summary>The mods load with the first save; on the host the server mod is loaded too.</summary>
@@ -250,7 +273,7 @@ public sealed class HostGame(string root) : Game1
             personal.buildStructure(cabin, new Vector2(10, 5), farmer, true);
             farmer.homeLocation.Value = cabin.GetIndoors()!.NameOrUniqueName;
         }
-        neighbour.currentLocation = getLocationFromName("Town");
+        (neighbour.currentLocation, neighbour.Position) = (getLocationFromName("Town"), new Vector2(640, 704));
         farmhand.Items[0] = new StardewValley.Object("24", 5);
         farmhand.Items[1] = new StardewValley.Object("24", 1) { questItem = { Value = true } };
         neighbour.Items[0] = new StardewValley.Object("60", 2);

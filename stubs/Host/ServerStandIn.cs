@@ -1,7 +1,10 @@
 /*
  * Stand-in of the companion server mod MultiFarm.Server, which runs on the host player and is not
  * part of this repository. It answers the joined players' Request.v1 messages through the core's
- * own calls, computing every reply from the request and the world, and runs the town trade.
+ * own calls, computing every reply from the request and the world, and runs the town trade. On the
+ * example host's commands it puts a farmer into spectator mode, tells the others when a farmer
+ * leaves, counts 2 AM pass-outs, challenges a player for the private lobby and refuses or drops
+ * players with the restriction reasons the client knows.
  */
 using System.Text.Json;
 using MultiFarm.Client;
@@ -14,10 +17,17 @@ namespace MultiFarm.Host;
 public sealed class ServerStandIn
 {
     private readonly Action<ModMessage> send;
+    private readonly Action<long, byte, string> sendNet;
+    private readonly Action<long, string> disconnect;
+    private readonly string serverId = Guid.NewGuid().ToString("N");
+    private readonly Dictionary<long, string> credentials = [];
+    private readonly Dictionary<long, int> strikes = [];
+    private readonly Dictionary<long, DateTimeOffset> sleepBlocks = [];
+    private readonly Dictionary<long, SpectatorState> returns = [];
 
-    public ServerStandIn(Action<ModMessage> send)
+    public ServerStandIn(Action<ModMessage> send, Action<long, byte, string> sendNet, Action<long, string> disconnect)
     {
-        this.send = send;
+        (this.send, this.sendNet, this.disconnect) = (send, sendNet, disconnect);
         Trade = new TradeStandIn((player, packet) => Reply(player, TradePacket.Type, packet));
         Game1.nightDateChange = AdvanceCalendar;
     }
@@ -51,6 +61,66 @@ public sealed class ServerStandIn
     public bool VisitsEnabled { get; set; } = true;
     /// <summary>While false, joined players wait for admission and every request is answered so.</summary>
     public bool Admitting { get; set; } = true;
+    /// <summary>Mods a joining farmer may not have installed.</summary>
+    public HashSet<string> Prohibited { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Has a farmer watch another one ("<id>"), or ends it ("end", or "sleep" to end in bed).</summary>
+    public void Spectate(long viewer, string target)
+    {
+        Farmer farmer = Game1.GetPlayer(viewer)!;
+        SpectatorState state;
+        if (long.TryParse(target, out long id) && Game1.GetPlayer(id) is { } watched)
+        {
+            if (!returns.ContainsKey(viewer))
+                returns[viewer] = new() { Location = farmer.currentLocation.NameOrUniqueName, X = farmer.Position.X, Y = farmer.Position.Y };
+            state = new()
+            {
+                Active = true, Enabled = true, ReturnHidden = farmer.hidden.Value, TargetId = id, TargetName = watched.Name,
+                Location = watched.currentLocation.NameOrUniqueName, IsStructure = watched.currentLocation.isStructure.Value,
+                X = watched.Position.X, Y = watched.Position.Y
+            };
+            farmer.modData[Protocol.SpectatorKey] = "1";
+        }
+        else if (returns.Remove(viewer, out state!))
+        {
+            state.AutoSleep = target == "sleep";
+            farmer.modData.Remove(Protocol.SpectatorKey);
+        }
+        else return;
+        Reply(viewer, Protocol.SpectatorType, state);
+    }
+
+    /// <summary>A farmer left: every other online farmhand is told that the farm is dormant.</summary>
+    public void Leave(long owner)
+    {
+        Game1.GetPlayer(owner)!.isOnline = false;
+        if (Worlds.Find(owner) is not { } farm) return;
+        foreach (Farmer other in Game1.getOnlineFarmers().Where(other => !other.IsMainPlayer && other.UniqueMultiplayerID != owner))
+            Reply(other.UniqueMultiplayerID, Protocol.DormantFarmType, farm.Name);
+    }
+
+    /// <summary>A farmer passed out at 2 AM: a strike, and the third one blocks them for an hour and drops them.</summary>
+    public void PassOut(long id)
+    {
+        var notice = new SleepNotice { Strikes = strikes[id] = strikes.GetValueOrDefault(id) + 1 };
+        if (notice.Strikes >= 3)
+            notice.BlockedUntilUtc = sleepBlocks[id] = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds());
+        Reply(id, Protocol.SleepNoticeType, notice);
+        if (notice.BlockedUntilUtc is { } until) disconnect(id, Protocol.SleepDisconnectPrefix + until.ToUnixTimeSeconds());
+    }
+
+    /// <summary>Sends the private-lobby challenge naming this server.</summary>
+    public void Challenge(long id) =>
+        sendNet(id, 252, JsonSerializer.Serialize(new { Version = 1, ServerId = serverId }));
+
+    /// <summary>The answer to the challenge: the first credential of a player is kept, later ones must match it.</summary>
+    public bool ReceiveCredential(long id, string json)
+    {
+        string credential = JsonDocument.Parse(json).RootElement.GetProperty("Credential").GetString()!;
+        if (credentials.TryAdd(id, credential) || credentials[id] == credential) return true;
+        disconnect(id, "Private lobby credential does not match.");
+        return false;
+    }
 
     /// <summary>Handles a message addressed to MultiFarm.Server; other types are left alone.</summary>
     public void Receive(ModMessage message)
@@ -101,18 +171,26 @@ public sealed class ServerStandIn
     }
 
     /// <summary>
-    /// A farmer joining: refused when a required mod is missing; otherwise typed names are escaped,
-    /// the first progress snapshot is made from the shared one (later joins get held items back),
+    /// A farmer joining: refused when a required mod is missing, a prohibited one is installed or sleep
+    /// is blocked; otherwise typed names are escaped, the first progress snapshot is made from the
+    /// shared one (later joins get held items back),
     /// and a farmer without a farm gets one with a cabin, past the cabin block.
     /// </summary>
     public string? Admit(Farmer farmer, IEnumerable<string> modIds)
     {
-        if (ClientRequirements.Missing(modIds) is { Length: > 0 } missing) return "Missing required mods: " + string.Join(", ", missing);
-        if (!NameCodes.ValidFarmer(farmer)) NameCodes.SanitizeFarmer(farmer);
         long id = farmer.UniqueMultiplayerID;
+        if (ClientRequirements.Missing(modIds) is { Length: > 0 } missing) return "Missing required mods: " + string.Join(", ", missing);
+        if (modIds.FirstOrDefault(Prohibited.Contains) is { } prohibited) return Protocol.ModDisconnectPrefix + prohibited;
+        if (sleepBlocks.TryGetValue(id, out var until) && until > DateTimeOffset.UtcNow) return Protocol.SleepDisconnectPrefix + until.ToUnixTimeSeconds();
+        if (!NameCodes.ValidFarmer(farmer)) NameCodes.SanitizeFarmer(farmer);
+        bool known = Game1.netWorldState.Value.farmhandData.ContainsKey(id);
         Game1.netWorldState.Value.farmhandData[id] = farmer;
         if (PersonalProgress.Enabled && !farmer.modData.ContainsKey(ProgressSnapshot.DataKey))
-            farmer.modData[ProgressSnapshot.DataKey] = PersonalProgress.SharedBaseline(id).FreshFor(id).Serialize(id);
+        {
+            // A farmer of the save keeps the shared progress played so far; a new one starts with the bundle shapes only.
+            ProgressSnapshot shared = PersonalProgress.SharedBaseline(id);
+            farmer.modData[ProgressSnapshot.DataKey] = (known ? shared.CopyFor(id) : shared.FreshFor(id)).Serialize(id);
+        }
         else if (PersonalProgress.Enabled)
             DonationRecovery.Recover(farmer);
         if (Worlds.Find(id) is null)
