@@ -51,7 +51,6 @@ public class CoreRulesTests
         Assert.Null(server.Admit(alex, mods));
         Assert.Contains(alex.Items, item => item?.QualifiedItemId == "(O)60" && item.Stack == 2);
         Assert.Empty(PersonalProgress.Get(alex).Snapshot.PendingItems);
-        Game1.netWorldState.Value.Bundles.Clear();
     }
 
     [Fact]

@@ -42,6 +42,7 @@ namespace StardewValley.Menus
         }
 
         protected virtual void cleanupBeforeExit() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void emergencyShutDown() { }
         public virtual void update(GameTime time) { }
         public virtual void receiveKeyPress(Keys key) { if (key == Keys.Escape) exitThisMenu(); }

@@ -252,6 +252,8 @@ public sealed class HostGame(string root) : Game1
         host.homeLocation.Value = "FarmHouse";
         locations.Clear();
         netWorldState.Value.farmhandData.Clear();
+        netWorldState.Value.Bundles.Clear();
+        netWorldState.Value.LostBooksFound = 0;
         hudMessages.Clear();
         activeClickableMenu = null;
         locationRequest = null;
