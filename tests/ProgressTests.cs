@@ -126,16 +126,20 @@ public class ProgressTests
     public void PersonalGreenhouseOpensOnlyForItsOwnerOnceUnlocked()
     {
         using var session = new HostSession();
-        Farmer alex = Admit(session);
-        Farm farm = Worlds.Find(HostGame.FarmhandId)!;
-        var greenhouse = new GreenhouseBuilding();
-        farm.buildStructure(greenhouse, new Vector2(25, 10), alex, true);
+        Farmer alex = Admit(session, join: false), kim = new() { UniqueMultiplayerID = 4, Name = "Kim" };
+        var server = new ServerStandIn(_ => { }, (_, _, _) => { }, (_, _) => { });
+        Assert.Null(server.Admit(kim, ["MultiFarm.Core", "MultiFarm.Client"]));
+        Farm farm = Worlds.Find(4)!;
+        var greenhouse = farm.buildings.OfType<GreenhouseBuilding>().Single();
+        Assert.Equal(PersonalGreenhouse.InteriorName(4), greenhouse.GetIndoors()!.NameOrUniqueName);
         Game1.MasterPlayer.mailReceived.Add("ccPantry");
         farm.resetSharedState();
+        server.StartDay();
+        Assert.False(greenhouse.OnUseHumanDoor(kim));
+        kim.mailReceived.Add("ccPantry");
+        server.StartDay();
+        Assert.True(greenhouse.OnUseHumanDoor(kim));
         Assert.False(greenhouse.OnUseHumanDoor(alex));
-        farm.greenhouseUnlocked.Value = true;
-        Assert.True(greenhouse.OnUseHumanDoor(alex));
-        Assert.False(greenhouse.OnUseHumanDoor(Game1.GetPlayer(HostGame.NeighbourId)!));
     }
 
     [Fact]

@@ -123,6 +123,7 @@ public sealed class HostGame(string root) : Game1
                 break;
             case "newday":
                 NewDay(0);
+                server.StartDay();
                 Console.WriteLine($"day: year {year}, {season} {dayOfMonth}, season setups {seasonSetups}");
                 mods.ForEach(mod => mod.Events.GameLoop.RaiseDayStarted());
                 break;

@@ -57,6 +57,14 @@ public sealed class ServerStandIn
         return true;
     }
 
+    /// <summary>A new day: a personal farm's greenhouse is unlocked once its owner has finished the pantry.</summary>
+    public void StartDay()
+    {
+        foreach (Farm farm in Worlds.All)
+            if (Protocol.TryOwner(farm.Name, out long owner) && Game1.GetPlayer(owner)?.mailReceived.Contains("ccPantry") == true)
+                farm.greenhouseUnlocked.Value = true;
+    }
+
     public TradeStandIn Trade { get; }
     public bool VisitsEnabled { get; set; } = true;
     /// <summary>While false, joined players wait for admission and every request is answered so.</summary>
@@ -173,8 +181,8 @@ public sealed class ServerStandIn
     /// <summary>
     /// A farmer joining: refused when a required mod is missing, a prohibited one is installed or sleep
     /// is blocked; otherwise typed names are escaped, the first progress snapshot is made from the
-    /// shared one (later joins get held items back),
-    /// and a farmer without a farm gets one with a cabin, past the cabin block.
+    /// shared one (later joins get held items back), and a farmer without a farm gets one with a
+    /// cabin, past the cabin block, and a greenhouse.
     /// </summary>
     public string? Admit(Farmer farmer, IEnumerable<string> modIds)
     {
@@ -199,6 +207,9 @@ public sealed class ServerStandIn
             using (CabinConstruction.AllowRegistration())
                 if (farm.buildStructure("Cabin", StardewValley.Buildings.Building.Data["Cabin"], new(10, 5), farmer, out var cabin) && cabin!.GetIndoors() is StardewValley.Locations.Cabin home)
                     (home.OwnerId, farmer.homeLocation.Value) = (id, home.NameOrUniqueName);
+            var greenhouse = new StardewValley.Buildings.GreenhouseBuilding();
+            greenhouse.SetIndoors(new GameLocation("Maps\\Greenhouse", "Greenhouse") { uniqueName = { Value = PersonalGreenhouse.InteriorName(id) } });
+            farm.buildStructure(greenhouse, new(25, 10), farmer, true);
         }
         return null;
     }
