@@ -68,6 +68,12 @@ public class ProgressTests
         center.UpdateWhenCurrentLocation(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(3)));
         Assert.Contains("ccPantry%&NL&%", alex.mailForTomorrow);
         Assert.DoesNotContain("ccPantry%&NL&%", Game1.MasterPlayer.mailForTomorrow);
+        alex.Money = 500_000;
+        var joja = Game1.getLocationFromName("JojaMart");
+        Assert.True((bool)typeof(JojaMart).GetMethod("buyMovieTheater", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(joja, [0])!);
+        Assert.Contains("ccMovieTheater", alex.mailForTomorrow);
+        Assert.True(PersonalProgress.Get(alex).TheaterBuildDate.Value > 0);
+        Assert.Equal(-1, Game1.MasterPlayer.team.theaterBuildDate.Value);
         var town = Game1.getLocationFromName("Town");
         Assert.False(town.performAction(["Theater_Entrance"], alex, new(0, 0)));
         alex.mailReceived.Add("ccMovieTheater");
@@ -86,6 +92,11 @@ public class ProgressTests
         Game1.player.team.RequestSetSimpleFlag(SimpleFlagType.EventSeen, PlayerActionTarget.Host, "295672", true);
         Assert.Contains("295672", alex.eventsSeen);
         Assert.DoesNotContain("295672", Game1.MasterPlayer.eventsSeen);
+        Game1.content.assets["Data\\Events\\Farm"] = new Dictionary<string, string> { ["66/e 295672/H"] = "music/broadcastEvent/end", ["7/H"] = "x" };
+        Assert.True(Worlds.Find(HostGame.FarmhandId)!.TryGetLocationEvents(out _, out var events));
+        Assert.Equal("music/end", events["66/e 295672"]);
+        Assert.False(Worlds.Find(HostGame.NeighbourId)!.TryGetLocationEvents(out _, out _));
+        Game1.content.assets.Remove("Data\\Events\\Farm");
     }
 
     [Fact]
