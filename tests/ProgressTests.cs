@@ -171,4 +171,11 @@ public class ProgressTests
         Assert.True(busStop.busRepaired());
         Assert.True(GameStateQuery.CheckConditions("PLAYER_HAS_MAIL Host ccVault Received"));
     }
+
+    [Fact]
+    public void JoinedPlayerInTheExampleHostWarpsToTheirOwnCommunityCenter()
+    {
+        string output = ExampleHostTests.RunHost("policy PersonalProgress 1", "join", "wait 1500", "warp CommunityCenter 5 5", "wait 300");
+        Assert.Contains("-> MultiFarm_Progress_CC_2 (5, 5)", output);
+    }
 }

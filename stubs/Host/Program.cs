@@ -39,6 +39,7 @@ public sealed class HostGame(string root) : Game1
     public const long HostId = 1, FarmhandId = 2, NeighbourId = 3;
     private readonly ConcurrentQueue<string> commands = new();
     private List<LoadedMod> mods = [];
+    private readonly Dictionary<string, string> policies = [];
     private ServerStandIn server = null!;
     private SpriteBatch batch = null!;
     private long waitUntil, ticks;
@@ -147,7 +148,10 @@ public sealed class HostGame(string root) : Game1
                 });
                 break;
             case "season": Console.WriteLine($"season {parts[1]} queued: {server.QueueSeason(parts[1])}"); break;
-            case "policy": MasterPlayer.modData["MultiFarm.Core/" + parts[1]] = parts[2]; break;
+            case "policy":
+                policies["MultiFarm.Core/" + parts[1]] = parts[2];
+                MasterPlayer?.modData["MultiFarm.Core/" + parts[1]] = parts[2];
+                break;
             case "connect":
                 string[] joining = command.Split(' ');
                 var farmer = NewFarmer(long.Parse(joining[1]), joining[2]);
@@ -231,6 +235,8 @@ public sealed class HostGame(string root) : Game1
         if (mods.Count == 0)
             mods = ModLoader.Load([ModFolder(root, "001_MultiFarmCore"), ModFolder(root, "002_MultiFarmClient")], asHost ? [Protocol.ServerId] : [], Deliver);
         BuildWorld(asHost);
+        foreach (var policy in policies) MasterPlayer.modData[policy.Key] = policy.Value;
+        if (!asHost) server.Admit(player, mods.Select(mod => mod.Manifest.UniqueID));
         shownHud = 0;
         MultiplayerHelper.Peers.Clear();
         var serverMod = new MultiplayerPeerMod(Protocol.ServerId, new SemanticVersion("0.1.16"));
