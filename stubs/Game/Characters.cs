@@ -9,7 +9,6 @@ using Netcode;
 using StardewValley.Network;
 using StardewValley.Inventories;
 using StardewValley.Locations;
-using StardewValley.Network;
 using StardewValley.Network.NetEvents;
 
 namespace StardewValley;
