@@ -20,7 +20,7 @@ public sealed record CalendarDay(int Year, int Season, int Day)
 public sealed class SeasonCycleState
 {
     /// <summary>
-    /// This is the same literal that SeasonPresentation looks for in the master player's modData.
+    /// SeasonPresentation looks for this key in the master player's modData.
     /// </summary>
     public const string Key = "MultiFarm.Core/SeasonCycleV1";
     public bool WinterEvent { get; set; }

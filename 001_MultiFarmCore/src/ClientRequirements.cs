@@ -8,6 +8,6 @@ namespace MultiFarm.Core;
 public static class ClientRequirements {
     public static string[] Missing(IEnumerable<string> installedIds) {
         var ids = installedIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return new[] { "MultiFarm.Core", "MultiFarm.Client" }.Where(id => !ids.Contains(id)).ToArray();
+        return new[] { Protocol.CoreId, Protocol.ClientId }.Where(id => !ids.Contains(id)).ToArray();
     }
 }

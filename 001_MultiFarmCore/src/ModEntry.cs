@@ -27,10 +27,10 @@ public sealed class ModEntry : Mod
     public override void Entry(IModHelper helper)
     {
         var harmony = new Harmony(ModManifest.UniqueID);
-        var localServer = helper.ModRegistry.IsLoaded("MultiFarm.Server");
+        var localServer = helper.ModRegistry.IsLoaded(Protocol.ServerId);
         if (localServer) SetSession(true);
         // Only the host's peer context changes the session; contexts from other peers are ignored.
-        helper.Events.Multiplayer.PeerContextReceived += (_, e) => { if (e.Peer.IsHost) SetSession(e.Peer.GetMod("MultiFarm.Server") is not null); };
+        helper.Events.Multiplayer.PeerContextReceived += (_, e) => { if (e.Peer.IsHost) SetSession(e.Peer.GetMod(Protocol.ServerId) is not null); };
         helper.Events.GameLoop.ReturnedToTitle += (_, _) => SetSession(localServer);
         helper.Events.GameLoop.UpdateTicked += (_, _) => { if (SessionActive && Context.IsWorldReady && !Context.IsMainPlayer && PersonalProgress.Enabled) { DonationRecovery.CaptureActive(); PersonalProgress.Current?.Flush(false); } };
 

@@ -76,7 +76,7 @@ public sealed class ProgressRuntime : INetObject<NetFields>
         // real change leaves it as it was.
         if (json != StoredJson)
         {
-            Owner.modData["MultiFarm.Core/PersonalProgressV1"] = json;
+            Owner.modData[ProgressSnapshot.DataKey] = json;
             StoredJson = json;
         }
         // Resetting the dirty flags lets the next Flush return early unless something changes
@@ -98,7 +98,7 @@ public static class PersonalProgress
     [ThreadStatic]
     private static Farmer scopeActor;
 
-    public static bool Enabled => Game1.MasterPlayer?.modData.TryGetValue("MultiFarm.Core/PersonalProgress", out string value) == true && value == "1";
+    public static bool Enabled => Game1.MasterPlayer?.modData.TryGetValue(ProgressSnapshot.PolicyKey, out string value) == true && value == "1";
     /// <summary>
     /// A scoped actor wins; without one the local player is used on a client, and the host gets
     /// null, so its code keeps the shared state.
@@ -108,11 +108,11 @@ public static class PersonalProgress
     /// Null unless the master player's flag is exactly "1", the actor is not the main player, and
     /// the actor has a stored record.
     /// </summary>
-    public static ProgressRuntime Current => Enabled && Actor is { IsMainPlayer: false } actor && actor.modData.ContainsKey("MultiFarm.Core/PersonalProgressV1") ? Get(actor) : null;
+    public static ProgressRuntime Current => Enabled && Actor is { IsMainPlayer: false } actor && actor.modData.ContainsKey(ProgressSnapshot.DataKey) ? Get(actor) : null;
 
     public static ProgressRuntime Get(Farmer farmer)
     {
-        if (!farmer.modData.TryGetValue("MultiFarm.Core/PersonalProgressV1", out string json)) throw new InvalidDataException("Missing UID-bound personal progress. The server must initialize it before admission.");
+        if (!farmer.modData.TryGetValue(ProgressSnapshot.DataKey, out string json)) throw new InvalidDataException("Missing UID-bound personal progress. The server must initialize it before admission.");
         // If modData now holds different text than the cached runtime was built from, the cached
         // runtime is dropped and rebuilt from the new text.
         if (Cache.TryGetValue(farmer, out ProgressRuntime cached) && cached.StoredJson == json) return cached;
@@ -135,7 +135,7 @@ public static class PersonalProgress
     {
         // Does nothing when no runtime is cached or modData has changed underneath it, so an
         // outdated runtime never overwrites newer JSON.
-        if (Cache.TryGetValue(farmer, out ProgressRuntime runtime) && farmer.modData.TryGetValue("MultiFarm.Core/PersonalProgressV1", out string json) && runtime.StoredJson == json) runtime.Flush();
+        if (Cache.TryGetValue(farmer, out ProgressRuntime runtime) && farmer.modData.TryGetValue(ProgressSnapshot.DataKey, out string json) && runtime.StoredJson == json) runtime.Flush();
     }
 
     public static ProgressSnapshot SharedBaseline(long owner)

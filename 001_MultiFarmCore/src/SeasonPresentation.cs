@@ -25,10 +25,9 @@ public static class SeasonPresentation
 
     private static int DayForRefresh()
     {
-        const string StateKey = "MultiFarm.Core/SeasonCycleV1";
         // The real day is returned when no season was recorded, the season is unchanged, or the
         // master player lacks the state key, so the game's own behaviour is left unchanged.
-        if (previous is not { } before || before == Game1.season || Game1.MasterPlayer?.modData.ContainsKey(StateKey) != true) return Game1.dayOfMonth;
+        if (previous is not { } before || before == Game1.season || Game1.MasterPlayer?.modData.ContainsKey(SeasonCycleState.Key) != true) return Game1.dayOfMonth;
         return 1;
     }
 

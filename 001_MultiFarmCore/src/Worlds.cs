@@ -40,8 +40,8 @@ public static class Worlds
     {
         var farm = new Farm(mapPath, Protocol.FarmName(owner)) { IsFarm = true, IsOutdoors = true };
         farm.isAlwaysActive.Value = true;
-        farm.modData["MultiFarm.Core/Owner"] = owner.ToString(CultureInfo.InvariantCulture);
-        farm.modData["MultiFarm.Core/Schema"] = "1";
+        farm.modData[Protocol.OwnerKey] = owner.ToString(CultureInfo.InvariantCulture);
+        farm.modData[Protocol.SchemaKey] = "1";
         return farm;
     }
 

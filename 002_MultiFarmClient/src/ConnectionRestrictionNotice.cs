@@ -6,6 +6,7 @@
  * first, because it sets the translations and applies all three patches.
  */
 using HarmonyLib;
+using MultiFarm.Core;
 using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Menus;
@@ -49,12 +50,11 @@ internal static class ConnectionRestrictionNotice
 
     private static void Capture(LidgrenClient __instance, string message)
     {
-        const string modPrefix = "MultiFarm.ModBlock.v1/";
         // The mod name must be 1 to 96 characters with no control characters. For example,
         // "MultiFarm.ModBlock.v1/Foo" stores "Foo"; anything else falls through to sleep-block
         // parsing.
-        if (message.StartsWith(modPrefix, StringComparison.Ordinal)
-            && message[modPrefix.Length..] is var mod
+        if (message.StartsWith(Protocol.ModDisconnectPrefix, StringComparison.Ordinal)
+            && message[Protocol.ModDisconnectPrefix.Length..] is var mod
             && mod.Length is >= 1 and <= 96
             && !mod.Any(char.IsControl))
         {
@@ -65,11 +65,10 @@ internal static class ConnectionRestrictionNotice
             return;
         }
 
-        const string prefix = "MultiFarm.SleepBlock.v1/";
         // NumberStyles.None rejects signs, spaces and separators. The upper bound is the last
         // second of year 9999, the largest value FromUnixTimeSeconds accepts.
-        if (!message.StartsWith(prefix, StringComparison.Ordinal)
-            || !long.TryParse(message.AsSpan(prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out long unix)
+        if (!message.StartsWith(Protocol.SleepDisconnectPrefix, StringComparison.Ordinal)
+            || !long.TryParse(message.AsSpan(Protocol.SleepDisconnectPrefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out long unix)
             || unix is <= 0 or > 253402300799)
         {
             return;

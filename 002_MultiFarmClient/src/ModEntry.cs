@@ -256,7 +256,7 @@ namespace MultiFarm.Client
                 var server = Helper.Multiplayer.GetConnectedPlayer(Game1.MasterPlayer.UniqueMultiplayerID);
                 // Using != false treats a missing server mod or unknown version (null) the same as
                 // a version older than 0.1.16; only a definite false lets trading continue.
-                if (server?.GetMod("MultiFarm.Server")?.Version.IsOlderThan("0.1.16") != false)
+                if (server?.GetMod(Protocol.ServerId)?.Version.IsOlderThan("0.1.16") != false)
                 { Error(T("trade-version")); return; }
                 SendTrade(new TradePacket { Action = "list" }); return;
             }
@@ -286,7 +286,7 @@ namespace MultiFarm.Client
                 return;
             }
             var server = Helper.Multiplayer.GetConnectedPlayer(Game1.MasterPlayer.UniqueMultiplayerID);
-            if (server?.GetMod("MultiFarm.Server") == null) { Error(T("no-server")); return; }
+            if (server?.GetMod(Protocol.ServerId) == null) { Error(T("no-server")); return; }
             pending = Guid.NewGuid().ToString("N");
             pendingKind = kind;
             sentAt = Environment.TickCount64;
@@ -295,7 +295,7 @@ namespace MultiFarm.Client
                 RequestId = pending,
                 Kind = kind,
                 TargetOwner = target
-            }, "Request.v1", modIDs: new[] { "MultiFarm.Server" }, playerIDs: new[] { server.PlayerID });
+            }, Protocol.RequestType, modIDs: new[] { Protocol.ServerId }, playerIDs: new[] { server.PlayerID });
         }
         /// <summary>
         /// Skips while a warp is queued. Iterating over a copy lets entries be removed during the
@@ -330,7 +330,7 @@ namespace MultiFarm.Client
         /// Trade packets always go to the host player's MultiFarm.Server mod.
         /// </summary>
         private void SendTrade(TradePacket packet) => Helper.Multiplayer.SendMessage(packet,
-            "TownTrade.v1", modIDs: ["MultiFarm.Server"],
+            TradePacket.Type, modIDs: [Protocol.ServerId],
             playerIDs: [Game1.MasterPlayer.UniqueMultiplayerID]);
 
         private void OnMessage(object? sender, ModMessageReceivedEventArgs e)
@@ -338,7 +338,7 @@ namespace MultiFarm.Client
             // Only messages from the host are handled, and only for a joined player in a ready
             // world.
             if (!MultiFarm.Core.ModEntry.SessionActive || !Context.IsWorldReady || Context.IsMainPlayer || e.FromPlayerID != Game1.MasterPlayer.UniqueMultiplayerID) return;
-            if (e.Type == "TownTrade.v1" && (e.FromModID == "MultiFarm.Server" || e.FromModID == "bramelio.core"))
+            if (e.Type == TradePacket.Type && (e.FromModID == Protocol.ServerId || e.FromModID == "bramelio.core"))
             {
                 var packet = e.ReadAs<TradePacket>();
                 var menu = Game1.activeClickableMenu as TradeMenu;
@@ -374,7 +374,7 @@ namespace MultiFarm.Client
                 else if (packet.Session != "") SendTrade(new TradePacket { Action = "cancel", Session = packet.Session });
                 return;
             }
-            if (e.Type == "Spectator.v1" && (e.FromModID == "MultiFarm.Server" || e.FromModID == "bramelio.core"))
+            if (e.Type == Protocol.SpectatorType && (e.FromModID == Protocol.ServerId || e.FromModID == "bramelio.core"))
             {
                 var state = e.ReadAs<SpectatorState>();
                 spectator.Receive(state);
@@ -383,9 +383,9 @@ namespace MultiFarm.Client
                 if (state.Enabled) { pending = null; menuSelection.Clear(); }
                 return;
             }
-            if (e.Type == "DormantFarm.v1")
+            if (e.Type == Protocol.DormantFarmType)
             {
-                if (e.FromModID != "MultiFarm.Server" && e.FromModID != "bramelio.core") return;
+                if (e.FromModID != Protocol.ServerId && e.FromModID != "bramelio.core") return;
                 // The payload is a location name; the player's own farm and farms Worlds.Find
                 // cannot resolve are ignored, and a newer notice replaces the entry for the same
                 // owner.
@@ -395,8 +395,8 @@ namespace MultiFarm.Client
                 return;
             }
             // All remaining message types are accepted only from MultiFarm.Server.
-            if (e.FromModID != "MultiFarm.Server") return;
-            if (e.Type == "SleepNotice.v1")
+            if (e.FromModID != Protocol.ServerId) return;
+            if (e.Type == Protocol.SleepNoticeType)
             {
                 try
                 {
@@ -412,12 +412,12 @@ namespace MultiFarm.Client
                 catch (Exception ex) { Monitor.Log(ex.Message, LogLevel.Warn); }
                 return;
             }
-            if (e.Type != "Reply.v1") return;
+            if (e.Type != Protocol.ReplyType) return;
             FarmReply? reply;
             try { reply = e.ReadAs<FarmReply>(); }
             catch (Exception ex) { Monitor.Log(ex.Message, LogLevel.Warn); return; }
             // Stale, unrelated or wrong-version replies are dropped without clearing pending.
-            if (reply is null || pending == null || reply.RequestId != pending || reply.Version != 1) return;
+            if (reply is null || pending == null || reply.RequestId != pending || reply.Version != Protocol.Version) return;
             pending = null;
             // When the automatic Home request fails because admission is pending, joining is
             // re-armed silently, and the next one-second check sends it again.

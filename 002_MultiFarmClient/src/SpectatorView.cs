@@ -56,7 +56,7 @@ internal sealed class SpectatorView
             return;
         }
         foreach (Farmer farmer in Game1.getOnlineFarmers().Where(farmer => farmer != Game1.player)) {
-            bool spectator = farmer.modData.TryGetValue("MultiFarm.Core/Spectator", out string? value)
+            bool spectator = farmer.modData.TryGetValue(Protocol.SpectatorKey, out string? value)
                 && value == "1";
             if (spectator) {
                 // The original value is stored only on the first sighting, so later frames don't
@@ -90,8 +90,8 @@ internal sealed class SpectatorView
             // Pixel coordinates become tiles, e.g. X 640 gives tile 10. The early return keeps
             // pending, so the exact position is set on a later frame after arrival.
             if (Game1.currentLocation.NameOrUniqueName != state.Location) {
-                Game1.warpFarmer(state.Location, (int)(state.X / 64f),
-                    (int)(state.Y / 64f), 2, state.IsStructure);
+                Game1.warpFarmer(state.Location, (int)(state.X / Game1.tileSize),
+                    (int)(state.Y / Game1.tileSize), 2, state.IsStructure);
                 return;
             }
             Game1.player.Position = new Vector2(state.X, state.Y);
@@ -100,7 +100,7 @@ internal sealed class SpectatorView
                 if (state.AutoSleep) {
                     FarmHouse home = Utility.getHomeOfFarmer(Game1.player);
                     // The bed spot is a tile point; multiplying by 64 gives its pixel position.
-                    Game1.player.Position = home.GetPlayerBedSpot().ToVector2() * 64f;
+                    Game1.player.Position = home.GetPlayerBedSpot().ToVector2() * Game1.tileSize;
                     home.answerDialogueAction("Sleep_Yes", null);
                 }
             }
