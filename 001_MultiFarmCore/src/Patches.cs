@@ -106,12 +106,12 @@ internal static class Patches
         for (int i = 0; i < code.Count; i++)
         {
             CodeInstruction instruction = code[i];
-            bool postfix = instruction.opcode == OpCodes.Or && i >= 4 &&
+            bool requestCheck = instruction.opcode == OpCodes.Or && i >= 4 &&
                 code[i - 4].LoadsField(requestField) &&
                 code[i - 3].opcode == OpCodes.Ldnull &&
                 code[i - 2].opcode == OpCodes.Cgt_Un &&
                 code[i - 1].opcode == OpCodes.Ldloc_0;
-            if (postfix)
+            if (requestCheck)
             {
                 matched = true;
                 // The or is replaced: its two bools stay on the stack, ldloc.1 adds the root, and

@@ -35,8 +35,8 @@ public static class PersonalTransit
     public static void Install(Harmony harmony)
     {
         MethodInfo contains = AccessTools.Method(typeof(NetHashSet<string>), nameof(NetHashSet<string>.Contains), new[] { typeof(string) });
-        Type[] schedules = { typeof(BusStop), typeof(Mountain) };
-        foreach (Type type in schedules)
+        Type[] transitLocations = { typeof(BusStop), typeof(Mountain) };
+        foreach (Type type in transitLocations)
         {
             // Methods without a body are skipped, since they have no instructions to read or
             // rewrite.

@@ -153,10 +153,7 @@ namespace MultiFarm.Core
                 {
                     // Copying the instruction keeps its labels and exception blocks, so branches
                     // into this point still land correctly.
-                    CodeInstruction replacement = new CodeInstruction(code);
-                    replacement.opcode = OpCodes.Call;
-                    replacement.operand = AccessTools.Method(typeof(ProgressRoomPatches), nameof(TheaterConstructionDate));
-                    yield return replacement;
+                    yield return new CodeInstruction(code) { opcode = OpCodes.Call, operand = AccessTools.Method(typeof(ProgressRoomPatches), nameof(TheaterConstructionDate)) };
                 }
                 else
                 {

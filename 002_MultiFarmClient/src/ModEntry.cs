@@ -213,7 +213,7 @@ namespace MultiFarm.Client
                         StringComparison.Ordinal) ||
                     !Worlds.IsPersonal(location?.GetParentLocation()) ||
                     !Protocol.TryOwner(location.GetParentLocation()?.Name, out long owner)) return false;
-                return player != null && owner == player.UniqueMultiplayerID;
+                return owner == player.UniqueMultiplayerID;
             }
         }
         /// <summary>
@@ -307,12 +307,12 @@ namespace MultiFarm.Client
         {
             if (dormantFarms.Count == 0 || !Context.IsWorldReady ||
                 Game1.locationRequest != null) return;
-            GameLocation go = Game1.currentLocation;
+            GameLocation current = Game1.currentLocation;
             bool removed = false;
             foreach ((long owner, Farm cached) in dormantFarms.ToArray())
             {
-                if (go == cached || go?.Root?.Value == cached ||
-                    go?.GetParentLocation() == cached) continue;
+                if (current == cached || current?.Root?.Value == cached ||
+                    current?.GetParentLocation() == cached) continue;
                 dormantFarms.Remove(owner);
                 for (int i = 0; i < Game1.locations.Count; i++)
                 {

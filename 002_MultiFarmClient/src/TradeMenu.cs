@@ -269,14 +269,14 @@ internal sealed class TradeMenu(TradePacket state, Action<TradePacket> send, Fun
             }
         }
         else {
-            TradeOffer o = State.Mine;
-            Side(o, 40, translate("trade-mine"), State.Accepted);
+            TradeOffer mine = State.Mine;
+            Side(mine, 40, translate("trade-mine"), State.Accepted);
             Side(State.Theirs, 385, State.Name, State.PeerAccepted);
             Text(translate("trade-balance") + $" {Game1.player.Money:N0} G", 486, 30, 216);
             // These item controls are enabled only while an item is offered.
-            Button("-1", 40, 183, 65, () => Offer(o.Slot, o.Count - 1, o.Gold), o.Slot >= 0);
-            Button("+1", 110, 183, 65, () => Offer(o.Slot, o.Count + 1, o.Gold), o.Slot >= 0);
-            Button(translate("trade-remove"), 180, 183, 70, () => Offer(-1, 0, o.Gold), o.Slot >= 0);
+            Button("-1", 40, 183, 65, () => Offer(mine.Slot, mine.Count - 1, mine.Gold), mine.Slot >= 0);
+            Button("+1", 110, 183, 65, () => Offer(mine.Slot, mine.Count + 1, mine.Gold), mine.Slot >= 0);
+            Button(translate("trade-remove"), 180, 183, 70, () => Offer(-1, 0, mine.Gold), mine.Slot >= 0);
             Text(translate("trade-gold"), 278, 191, 58);
             Button(translate("trade-step") + " " + step, 348, 183, 204, () => step = step == 100_000 ? 1 : step * 10);
             Button("-", 560, 183, 65, () => Gold(-step));
@@ -289,7 +289,7 @@ internal sealed class TradeMenu(TradePacket state, Action<TradePacket> send, Fun
                 Rectangle area = new(x + 43 + slot % 12 * 55, y + 240 + slot / 12 * 55, 52, 52);
                 Item? item = Game1.player.Items[slot];
                 bool allowed = TradeOffer.Allowed(item);
-                b.Draw(Game1.staminaRect, area, slot == o.Slot ? Green : new Color(196, 142, 86));
+                b.Draw(Game1.staminaRect, area, slot == mine.Slot ? Green : new Color(196, 142, 86));
                 if (item is not null) {
                     item.drawInMenu(b, new Vector2(area.X - 6, area.Y - 6), 0.72f, allowed ? 1f : 0.4f, 0.9f);
                     if (area.Contains(mx, my)) {
@@ -297,7 +297,7 @@ internal sealed class TradeMenu(TradePacket state, Action<TradePacket> send, Fun
                     }
                     if (allowed) {
                         // Clicking a slot offers its whole stack and keeps the current gold.
-                        buttons.Add((area, () => Offer(slot, item.Stack, o.Gold)));
+                        buttons.Add((area, () => Offer(slot, item.Stack, mine.Gold)));
                     }
                 }
             }
@@ -305,7 +305,7 @@ internal sealed class TradeMenu(TradePacket state, Action<TradePacket> send, Fun
             // Accept is enabled only when no reply is awaited, this side hasn't accepted, and
             // either side offers an item or gold.
             Button(State.Accepted ? translate("trade-ready") : translate("trade-accept"), 42, 470, 170,
-                () => Submit("accept"), !waiting && !State.Accepted && (o.Slot >= 0 || State.Theirs.Slot >= 0 || o.Gold > 0 || State.Theirs.Gold > 0));
+                () => Submit("accept"), !waiting && !State.Accepted && (mine.Slot >= 0 || State.Theirs.Slot >= 0 || mine.Gold > 0 || State.Theirs.Gold > 0));
             Text(waiting ? translate("trade-loading") : translate("trade-both"), 228, 481, 309);
         }
         if (hover != "") {
