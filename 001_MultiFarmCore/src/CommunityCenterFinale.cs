@@ -18,7 +18,7 @@ internal static class CommunityCenterFinale {
     /// <summary>
     /// Delegate to Junimo's private finalCutscene, bound once when the class is initialised.
     /// </summary>
-    private static readonly System.Action<Junimo> PlayFinale = AccessTools.MethodDelegate<System.Action<Junimo>>(
+    private static readonly Action<Junimo> PlayFinale = AccessTools.MethodDelegate<Action<Junimo>>(
         AccessTools.Method(typeof(Junimo), "finalCutscene"));
     private const string CelebrationId = "191393";
     private const string JojaCelebrationId = "502261";

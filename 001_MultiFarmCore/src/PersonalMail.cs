@@ -51,6 +51,6 @@ public static class PersonalMail
     {
         Farm? home = Worlds.Find(Game1.player.UniqueMultiplayerID);
         return home == null || farm.Name == home.Name
-            ? Game1.mailbox : System.Array.Empty<string>();
+            ? Game1.mailbox : Array.Empty<string>();
     }
 }

@@ -219,7 +219,7 @@ public static class ProgressLocations
                 "CommunityCenter" => new CommunityCenter("Maps\\CommunityCenter_Ruins", canonical),
                 "ArchaeologyHouse" => new LibraryMuseum("Maps\\ArchaeologyHouse", canonical),
                 "JojaMart" => new JojaMart("Maps\\JojaMart", canonical),
-                _ => throw new System.IO.InvalidDataException("Unsupported personal progress location.")
+                _ => throw new InvalidDataException("Unsupported personal progress location.")
             };
             location.uniqueName.Value = unique;
             location.reloadMap();

@@ -207,7 +207,7 @@ namespace MultiFarm.Core
             // Exactly four such checks must be rewritten; any other count throws so the patch
             // fails instead of applying partially.
             if (checks != 4)
-                throw new System.InvalidOperationException("Unexpected movie theater entrance layout.");
+                throw new InvalidOperationException("Unexpected movie theater entrance layout.");
         }
 
         /// <summary>
@@ -264,10 +264,10 @@ namespace MultiFarm.Core
             // Prefix checks are ordinal and case-sensitive, so "JojaMember" needs its own test;
             // "lb_" ids count only for numbers 1 to 21, e.g. "lb_5" matches and "lb_22" does not.
             return id == "JojaMember"
-                || id.StartsWith("joja", System.StringComparison.Ordinal)
-                || id.StartsWith("cc", System.StringComparison.Ordinal)
-                || id.StartsWith("museum", System.StringComparison.Ordinal)
-                || (id.StartsWith("lb_", System.StringComparison.Ordinal) && int.TryParse(System.MemoryExtensions.AsSpan(id, 3), out int number) && number >= 1 && number <= 21)
+                || id.StartsWith("joja", StringComparison.Ordinal)
+                || id.StartsWith("cc", StringComparison.Ordinal)
+                || id.StartsWith("museum", StringComparison.Ordinal)
+                || (id.StartsWith("lb_", StringComparison.Ordinal) && int.TryParse(id.AsSpan(3), out int number) && number >= 1 && number <= 21)
                 || id == "lostBookFound"
                 || id == "HasRustyKey" || id == "HasDwarvishTranslationGuide" || id == "OpenedSewer" || id == "abandonedJojaMartAccessible";
         }
@@ -327,10 +327,10 @@ namespace MultiFarm.Core
                 }
             }
             if (replaced != 1)
-                throw new System.InvalidOperationException("Unexpected broadcasted-mail enumeration layout.");
+                throw new InvalidOperationException("Unexpected broadcasted-mail enumeration layout.");
         }
 
-        public static System.Collections.Generic.IEnumerator<string> SharedMailEntries(Netcode.NetStringHashSet entries)
+        public static IEnumerator<string> SharedMailEntries(Netcode.NetStringHashSet entries)
         {
             // Progress mail is left out of broadcast mail only while the feature is enabled;
             // otherwise every entry is kept.
@@ -510,7 +510,7 @@ namespace MultiFarm.Core
         /// Getter and setter names such as get_hasRustyKey end with the flag name; any method not
         /// ending in hasRustyKey maps to the dwarvish guide id.
         /// </summary>
-        private static string RewardFlagId(MethodBase method) => method.Name.EndsWith("hasRustyKey", System.StringComparison.Ordinal) ? "HasRustyKey" : "HasDwarvishTranslationGuide";
+        private static string RewardFlagId(MethodBase method) => method.Name.EndsWith("hasRustyKey", StringComparison.Ordinal) ? "HasRustyKey" : "HasDwarvishTranslationGuide";
 
         /// <summary>
         /// While enabled, each farmer's flag reads from that farmer's own mailReceived, so the two
